@@ -344,7 +344,7 @@ namespace GallaTo
                 notifications = new Hashtable();
             }
             showWHSHealth = RegistryHelper.GetBoolValue("ShowWHSHealth", false);
-            whsShowHealtRegMon = RegistryHelper.MonitorKey(@"Software\MellaDor\HP MediaSmart Server",
+            whsShowHealtRegMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS,
                 new EventHandler(whsShowHealtRegMon_RegChanged));
         }
 
@@ -561,7 +561,7 @@ namespace GallaTo
                 if (backupActive != value)
                 {
                     backupActive = value;
-                    RegistryHelper.SetBoolValue(@"Software\MellaDor\HP MediaSmart Server\QoS",
+                    RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_QOS,
                         "BackupActive", value);
                 }
             }
@@ -981,7 +981,7 @@ namespace GallaTo
             // Required OOBE actions have completed. Any optional OOBE
             // actions, tasks or recovery from backup must be performed
             // by either here or in OOBE mode.
-
+            CreateAppFolder();
 
 
 
