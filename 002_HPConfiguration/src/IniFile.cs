@@ -807,9 +807,11 @@ namespace HPConfiguration
         private static readonly Mutex mutex = new Mutex(false, "HPConfiguration");
 
         /// <summary>
-        /// Does not raise any events.
+        /// Tells every listener registered through ConfigChangeSource that the configuration
+        /// changed, the same call an IniFileWatcher makes when the file changes on disk.
         /// </summary>
         public void FireConfigChangeEvents() {
+            ConfigChangeSource.FireConfigChangeEvent(new ConfigChangeEvent());
         }
 
         /// <summary>

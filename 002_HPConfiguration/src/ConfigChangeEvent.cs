@@ -1,0 +1,11 @@
+using System;
+
+namespace HPConfiguration
+{
+    /// <summary>
+    /// Handed to IConfigChangeListener.ConfigChanged when the configuration changed.
+    /// </summary>
+    public class ConfigChangeEvent : EventArgs
+    {
+    }
+}
