@@ -26,7 +26,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
         /// read and written.
         /// </summary>
         private const string AssistantRegKey =
-            "Software\\Velvito-Calmelix\\HP MediaSmart Server\\Assistant";
+            KeyNames.REG_HPMSS_ASSISTANT;
 
         private Size navButtonSize = new Size(16, 16);
         private Control[] stepButtons;

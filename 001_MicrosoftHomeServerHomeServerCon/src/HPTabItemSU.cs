@@ -95,7 +95,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 				ini.Load();
 				// With HP_DATA_DIR unset this gives "D:\IXVEVO\.updates\", and the notify file
 				// path then carries a doubled backslash, which Windows path handling accepts.
-				string hp_data_dir = ini.GetString("HP_DATA_DIR", "D:\\HP") + "\\.updates\\";
+				string hp_data_dir = ini.GetString("HP_DATA_DIR", "D:\\IXVEVO") + "\\.updates\\";
 				lnkInstall.Enabled = (Directory.Exists(hp_data_dir) && File.Exists(hp_data_dir+"\\.notify"));
 
 				// Failures reading the revision are logged separately so they do not skip the
@@ -123,7 +123,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 			{
 				ini.WorkingSection = "env";
 				ini.Load();
-				string hp_data_dir = ini.GetString("HP_DATA_DIR", "D:\\HP") + "\\.updates\\";
+				string hp_data_dir = ini.GetString("HP_DATA_DIR", "D:\\IXVEVO") + "\\.updates\\";
 				// The constructor throws if the directory does not exist; the catch below then
 				// leaves the panel without a watcher, and Install state is only refreshed by
 				// UpdateLabels.

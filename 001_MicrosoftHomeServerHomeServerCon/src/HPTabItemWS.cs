@@ -47,7 +47,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 			iniFile.Load();
 			string emailType = iniFile.GetString("type");
             // A missing type or the value "none" both count as not configured.
-            if (emailType!=null && emailType!="none")
+            if (!string.IsNullOrEmpty(emailType) && emailType!="none")
             {
                 lblWebshareTitle.Text = Properties.Resources.Configured;
                 configureWebshare.Text = Microsoft.HomeServer.HomeServerConsoleTab.HP.Properties.Resources.ModifyWebshare;

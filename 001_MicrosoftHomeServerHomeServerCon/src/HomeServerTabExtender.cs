@@ -73,7 +73,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
             // Any change under this key refreshes the assistant button image, so outside changes
             // to assistant progress show without reopening the tab.
-            regMon = RegistryHelper.MonitorKey("Software\\MellaDor\\HP MediaSmart Server\\Assistant", new EventHandler(regMon_RegChanged));
+            regMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS_ASSISTANT, new EventHandler(regMon_RegChanged));
 
             // The assistant must exist before UpdateAssistantButton, which does nothing while it
             // is null.
