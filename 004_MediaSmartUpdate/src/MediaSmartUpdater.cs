@@ -392,8 +392,8 @@ namespace MediaSmartUpdate
             // parameters.
             tWebShareUrl = tWebShareUrl + "/MediaSmartUpdate/rest/catalog/updatefile?configuration=" +
                 HttpUtility.UrlEncode("type=client") + 
-                HttpUtility.UrlEncode("&ProductVersion=" + RegistryHelper.GetStringValue(@"Software\Velvito-Calmelix\IXVEVO MediaSmart Server", "Version", new IniFile("ProductInfo", true).GetAssemblySoftwareVersion())) +
-                HttpUtility.UrlEncode("&SoftwareVersion=" + RegistryHelper.GetStringValue(@"Software\Velvito-Calmelix\IXVEVO MediaSmart Server", "Version", new IniFile("ProductInfo", true).GetAssemblySoftwareVersion()));
+                HttpUtility.UrlEncode("&ProductVersion=" + RegistryHelper.GetStringValue(KeyNames.REG_HPMSS, "Version", new IniFile("ProductInfo", true).GetAssemblySoftwareVersion())) +
+                HttpUtility.UrlEncode("&SoftwareVersion=" + RegistryHelper.GetStringValue(KeyNames.REG_HPMSS, "Version", new IniFile("ProductInfo", true).GetAssemblySoftwareVersion()));
             return tWebShareUrl;
         }
 
