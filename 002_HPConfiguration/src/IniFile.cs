@@ -67,8 +67,9 @@ namespace HPConfiguration
         public static System.Text.Encoding FileEncoding(string aFileName, HpAppLog log) 
         {
             // The system ANSI code page is the result when no byte-order mark is found or the file
-            // cannot be read. Errors are logged, not thrown.
-            Encoding encoding = Encoding.Default;
+            // cannot be read. Errors are logged, not thrown. Where the system code page is UTF-8
+            // (Mono), it is taken without a mark, so a file without one is written back without.
+            Encoding encoding = Encoding.Default.CodePage == 65001 ? new UTF8Encoding(false) : Encoding.Default;
             try {
                 FileStream fs = OpenFile(aFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (fs != null && fs.CanSeek) {
