@@ -125,7 +125,7 @@ namespace GallaTo
             bool stopped = false;
 
             // Register in the registry that this is a TZO certificate and that we ask certs from CA
-            RegistryHelper.SetBoolValue("Software\\MellaDor\\HP MediaSmart Server\\TZO", "UseCA", true);
+            RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, "UseCA", true);
 
             // Must come before any certificate handling, because the INF, CSR and PEM files use
             // relative paths.
@@ -262,7 +262,7 @@ namespace GallaTo
         {
             // Get notified on changes to the registry that triggers our cert request
             // The UseCA flag might not be set when this service starts and "TZO" key might not exist at all...
-            certMon = RegistryHelper.MonitorKey("Software\\MellaDor\\HP MediaSmart Server\\TZO", OnRegChanged);
+            certMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS_TZO, OnRegChanged);
             certMon2 = RegistryHelper.MonitorKey("SOFTWARE\\Microsoft\\Windows Home Server\\Website Manager", OnRegChanged);
             // When this service starts, look for changes anyway (in case we have missed a change during a restart...)
             OnRegChanged(null, null);
@@ -295,14 +295,14 @@ namespace GallaTo
             this.requesting = true;
             try
             {
-                log.Debug("UseCA is " + RegistryHelper.GetBoolValue("Software\\MellaDor\\HP MediaSmart Server\\TZO",
+                log.Debug("UseCA is " + RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO,
                     "UseCA", false));
-                log.Debug("CertReq is " + RegistryHelper.GetBoolValue("Software\\MellaDor\\HP MediaSmart Server\\TZO",
+                log.Debug("CertReq is " + RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO,
                     "CertReq", false));
 
-                if (RegistryHelper.GetBoolValue("Software\\MellaDor\\HP MediaSmart Server\\TZO",
+                if (RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO,
                     "UseCA", false) &&
-                    RegistryHelper.GetBoolValue("Software\\MellaDor\\HP MediaSmart Server\\TZO",
+                    RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO,
                     "CertReq", false))
                 {
                     // Clear the registry value in any case
@@ -390,7 +390,7 @@ namespace GallaTo
             {
                 try
                 {
-                    RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\MellaDor\\HP MediaSmart Server\\TZO");
+                    RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyNames.REG_HPMSS_TZO);
                     if (key != null)
                     {
                         key.SetValue("Thumb", thumb, RegistryValueKind.Binary);
@@ -438,7 +438,7 @@ namespace GallaTo
             byte[] ret = null;
             try
             {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\MellaDor\\HP MediaSmart Server\\TZO");
+                RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyNames.REG_HPMSS_TZO);
                 if (key != null)
                 {
                     object obj = key.GetValue("Thumb", null);
