@@ -29,7 +29,7 @@ namespace HPConfiguration
         /// Calls ConfigChanged of every registered listener. A listener that throws is logged
         /// and the others are still called.
         /// </summary>
-        public static void FireConfigChangeEvent(ConfigChangeEvent ce) {
+        internal static void FireConfigChangeEvent(ConfigChangeEvent ce) {
             IConfigChangeListener[] current;
             lock (listeners) {
                 current = listeners.ToArray();

@@ -27,7 +27,7 @@ namespace HPConfiguration
         /// <summary>
         /// Full path of the file the entries go to.
         /// </summary>
-        public static string LogFile {
+        private static string LogFile {
             get { return Path.Combine(Path.GetTempPath(), logFileName); }
         }
 
