@@ -159,95 +159,108 @@ namespace Microsoft.HomeServer.SDK.Interop.v1
 
         /// <summary>
         /// Compares the files with what was last reported and tells the callback what changed. A
-        /// disk whose line is gone is reported Missing.
+        /// disk whose line is gone is reported Missing. A file caught half written is read again
+        /// on the next poll; a callback that throws is not told the same change again.
         /// </summary>
         private void Poll(object state)
         {
             lock (this)
             {
+                List<Action> reports = new List<Action>();
+                Dictionary<string, string> disks = new Dictionary<string, string>();
+                Dictionary<string, string> notes = new Dictionary<string, string>();
+                string backupState;
+                string users;
                 try
                 {
-                    Dictionary<string, string> disks = new Dictionary<string, string>();
                     foreach (string[] f in ReadTable("disks", 3))
                     {
                         disks[f[0]] = f[1] + "\t" + f[2];
+                        Enum.Parse(typeof(WHSDiskStatus), f[2], true);
                     }
-                    foreach (KeyValuePair<string, string> disk in disks)
-                    {
-                        string old;
-                        if (!lastDisks.TryGetValue(disk.Key, out old) || old != disk.Value)
-                        {
-                            string[] f = disk.Value.Split('\t');
-                            callback.PhysicalDiskChanged(new Record(disk.Key, f[0],
-                                (WHSDiskStatus)Enum.Parse(typeof(WHSDiskStatus), f[1], true)));
-                        }
-                    }
-                    foreach (KeyValuePair<string, string> disk in lastDisks)
-                    {
-                        if (!disks.ContainsKey(disk.Key))
-                        {
-                            callback.PhysicalDiskChanged(new Record(disk.Key, disk.Value.Split('\t')[0],
-                                WHSDiskStatus.Missing));
-                        }
-                    }
-                    lastDisks = disks;
-
-                    string backupState = ReadFile("backupstate").Trim();
+                    backupState = ReadFile("backupstate").Trim();
                     if (backupState.Length == 0)
                     {
                         backupState = "NoBackup";
                     }
-                    if (backupState != lastBackupState)
+                    Enum.Parse(typeof(WHSBackupState), backupState, true);
+                    users = ReadFile("users");
+                    if (Directory.Exists(NotificationsDir))
                     {
-                        lastBackupState = backupState;
-                        callback.BackupStateChanged((WHSBackupState)Enum.Parse(typeof(WHSBackupState), backupState, true));
+                        foreach (string file in Directory.GetFiles(NotificationsDir))
+                        {
+                            if (!file.EndsWith(".tmp"))
+                            {
+                                notes[Path.GetFileName(file)] = File.ReadAllText(file);
+                            }
+                        }
                     }
-
-                    string users = ReadFile("users");
-                    if (users != lastUsers)
-                    {
-                        lastUsers = users;
-                        callback.UserInfoChanged();
-                    }
-
-                    PollNotifications();
                 }
                 catch (Exception)
                 {
-                    // A file caught half written is read again on the next poll.
+                    return;
                 }
-            }
-        }
 
-        private void PollNotifications()
-        {
-            Dictionary<string, string> notes = new Dictionary<string, string>();
-            if (Directory.Exists(NotificationsDir))
-            {
-                foreach (string file in Directory.GetFiles(NotificationsDir))
+                foreach (KeyValuePair<string, string> disk in disks)
                 {
-                    if (!file.EndsWith(".tmp"))
+                    string old;
+                    if (!lastDisks.TryGetValue(disk.Key, out old) || old != disk.Value)
                     {
-                        notes[Path.GetFileName(file)] = File.ReadAllText(file);
+                        string[] f = disk.Value.Split('\t');
+                        Record info = new Record(disk.Key, f[0], (WHSDiskStatus)Enum.Parse(typeof(WHSDiskStatus), f[1], true));
+                        reports.Add(delegate { callback.PhysicalDiskChanged(info); });
+                    }
+                }
+                foreach (KeyValuePair<string, string> disk in lastDisks)
+                {
+                    if (!disks.ContainsKey(disk.Key))
+                    {
+                        Record info = new Record(disk.Key, disk.Value.Split('\t')[0], WHSDiskStatus.Missing);
+                        reports.Add(delegate { callback.PhysicalDiskChanged(info); });
+                    }
+                }
+                if (backupState != lastBackupState)
+                {
+                    WHSBackupState backup = (WHSBackupState)Enum.Parse(typeof(WHSBackupState), backupState, true);
+                    reports.Add(delegate { callback.BackupStateChanged(backup); });
+                }
+                if (users != lastUsers)
+                {
+                    reports.Add(delegate { callback.UserInfoChanged(); });
+                }
+                foreach (KeyValuePair<string, string> note in notes)
+                {
+                    string old;
+                    if (!lastNotifications.TryGetValue(note.Key, out old) || old != note.Value)
+                    {
+                        string text = note.Value;
+                        reports.Add(delegate { Report(WHS_Notification_Type.WHS_Notification_Type_Alert, text); });
+                    }
+                }
+                foreach (KeyValuePair<string, string> note in lastNotifications)
+                {
+                    if (!notes.ContainsKey(note.Key))
+                    {
+                        string text = note.Value;
+                        reports.Add(delegate { Report(WHS_Notification_Type.WHS_Notification_Type_Removed, text); });
+                    }
+                }
+                lastDisks = disks;
+                lastBackupState = backupState;
+                lastUsers = users;
+                lastNotifications = notes;
+
+                foreach (Action report in reports)
+                {
+                    try
+                    {
+                        report();
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
-            foreach (KeyValuePair<string, string> note in notes)
-            {
-                string old;
-                if (!lastNotifications.TryGetValue(note.Key, out old) || old != note.Value)
-                {
-                    Report(WHS_Notification_Type.WHS_Notification_Type_Alert, note.Value);
-                }
-            }
-            foreach (KeyValuePair<string, string> note in lastNotifications)
-            {
-                if (!notes.ContainsKey(note.Key))
-                {
-                    Report(WHS_Notification_Type.WHS_Notification_Type_Removed, note.Value);
-                }
-            }
-            lastNotifications = notes;
         }
 
         private void Report(WHS_Notification_Type type, string text)
