@@ -75,7 +75,7 @@ namespace MediaSmartUpdate.Tests
     /// <summary>The update-service stand-in on a free loopback port, which URLs() is pointed at.</summary>
     static class Service
     {
-        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "msu-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Dir = Path.Combine(Environment.CurrentDirectory, "msu-" + Guid.NewGuid().ToString("N"));
         public static readonly string Packages = Path.Combine(Dir, "packages");
         public static readonly string Data = Path.Combine(Dir, "data");
         public static readonly UpdateServiceHost Host;
