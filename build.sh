@@ -7,8 +7,8 @@ for m in stubs/*/Makefile; do
   [ -f "$m" ] && make -s -C "$(dirname "$m")"
 done
 mkdir -p obj
-rm -f obj/All.sln
-dotnet new sln -n All -o obj >/dev/null
+rm -f obj/All.sln obj/All.slnx
+dotnet new sln -n All -o obj --format sln >/dev/null
 dotnet sln obj/All.sln add $(ls stubs/*/*.csproj 0*/*.csproj examples/*/*.csproj tests/*/*.csproj 2>/dev/null) >/dev/null
 dotnet build obj/All.sln -nologo -v:q -clp:ErrorsOnly
 [ "$1" = "--no-test" ] && exit 0
