@@ -33,7 +33,7 @@ namespace HPMediaSmartServer
             return packages.ToArray();
         }
 
-        public MsiPackage(string file)
+        private MsiPackage(string file)
         {
             Process p = new Process();
             p.StartInfo.FileName = "msiinfo";
