@@ -65,6 +65,7 @@ namespace GallaTo.Tests
             RegistryHelper.SetIntValue(KeyNames.REG_HTTP_PORT, port);
             RegistryHelper.DelteteValue(KeyNames.REG_HPMSS, KeyNames.REG_WHSOOBE);
             RegistryHelper.SetIntValue(KeyNames.REG_WHSINSTALL, KeyNames.REG_OOBE, 1);
+            RegistryHelper.SetStringValue(KeyNames.REG_HPMSS_HEALTH, KeyNames.REG_HEALTH, "Off");
 
             service = Activator.CreateInstance(Type.GetType("GallaTo.HPDiskMon, GallaTo"), true);
             Call(service, "OnStart", new object[] { new string[0] });
