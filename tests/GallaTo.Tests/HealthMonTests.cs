@@ -13,10 +13,8 @@ namespace GallaTo.Tests
 {
     public class HealthMonTests
     {
-        internal const string Ini = "[env]\nHP_DATA_DIR=$DIR/data\nHP_PROG_DIR=$DIR\n[Server]\n[Webshare]\n[HealthMon]\n" +
-            "PollingInterval=1\nUpperFan=300,500,,\nBottomFan=300,500,,\nCPUTemp=,,65,75\nVCCP=0.9,1.0,1.4,1.5\n" +
-            "V33=3.0,3.14,3.47,3.6\nV18=1.62,1.71,1.89,1.98\nV12=10.8,11.4,12.6,13.2\nV5=4.5,4.75,5.25,5.5\n" +
-            "VAUX=3.0,3.14,3.47,3.6\nSMPollInterval=1\nNMPollInterval=1\n";
+        internal const string Ini = "[env]\nHP_DATA_DIR=$DIR/data\n[Server]\n[Webshare]\n[HealthMon]\nPollingInterval=1\n" +
+            "BottomFan=300,500,,\nV33=3.0,3.14,3.47,3.6\nSMPollInterval=1\nNMPollInterval=1\n";
         private const string Readings = "UpperFan=1200\nBottomFan=1200\nCPUTemp=50\nVCCP=1.2\nV33=3.3\nV18=1.8\nV12=12\nV5=5\nVAUX=3.3\n";
 
         internal static bool Has(string notice, params string[] lines)
