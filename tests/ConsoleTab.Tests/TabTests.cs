@@ -93,49 +93,45 @@ namespace ConsoleTab.Tests
         public void Light_BarAndImagesSetBrightness_CtrlShiftAltClickSwitchesToThemes()
         {
             Reset();
-            {
-                Form f = Open();
-                HPTabItemLED led = Tile<HPTabItemLED>(f);
-                TrackBar bar = Find<TrackBar>(led, "trackLED");
-                Func<string, int> reg = name => RegistryHelper.GetIntValue(KeyNames.REG_HPMSS_LEDS, name, -1);
-                Click(Find<PictureBox>(led, "darkLED"));
-                Assert.Equal(0, reg(KeyNames.REG_LED_BRIGHTNESS));
-                Click(Find<PictureBox>(led, "brightLED"));
-                Assert.Equal(9, reg(KeyNames.REG_LED_BRIGHTNESS));
-                Slide(bar, 3);
-                Assert.Equal(3, reg(KeyNames.REG_LED_BRIGHTNESS));
+            Form f = Open();
+            HPTabItemLED led = Tile<HPTabItemLED>(f);
+            TrackBar bar = Find<TrackBar>(led, "trackLED");
+            Func<string, int> reg = name => RegistryHelper.GetIntValue(KeyNames.REG_HPMSS_LEDS, name, -1);
+            Click(Find<PictureBox>(led, "darkLED"));
+            Assert.Equal(0, reg(KeyNames.REG_LED_BRIGHTNESS));
+            Click(Find<PictureBox>(led, "brightLED"));
+            Assert.Equal(9, reg(KeyNames.REG_LED_BRIGHTNESS));
+            Slide(bar, 3);
+            Assert.Equal(3, reg(KeyNames.REG_LED_BRIGHTNESS));
 
-                PictureBox image = Find<PictureBox>(led, "itemImage");
-                HoldModifiers(true);
-                try { Click(image); }
-                finally { HoldModifiers(false); }
-                Assert.Equal("Light themes", Find<Label>(led, "itemTitle").Text);
-                Assert.True(bar.Maximum > 0);
-                Slide(bar, bar.Maximum);
-                Assert.Equal(bar.Maximum, reg(KeyNames.REG_LED_THEME));
-                Assert.Equal(3, reg(KeyNames.REG_LED_BRIGHTNESS));
+            PictureBox image = Find<PictureBox>(led, "itemImage");
+            HoldModifiers(true);
+            try { Click(image); }
+            finally { HoldModifiers(false); }
+            Assert.Equal("Light themes", Find<Label>(led, "itemTitle").Text);
+            Assert.True(bar.Maximum > 0);
+            Slide(bar, bar.Maximum);
+            Assert.Equal(bar.Maximum, reg(KeyNames.REG_LED_THEME));
+            Assert.Equal(3, reg(KeyNames.REG_LED_BRIGHTNESS));
 
-                Click(image);
-                Assert.Equal("Light", Find<Label>(led, "itemTitle").Text);
-                Assert.Equal(9, bar.Maximum);
-            }
+            Click(image);
+            Assert.Equal("Light", Find<Label>(led, "itemTitle").Text);
+            Assert.Equal(9, bar.Maximum);
         }
 
         [Fact]
         public void RemoteAccess_ShowsDomainUrlAndFollowsChanges_ConfigureAsksConsole()
         {
             Reset();
-            {
-                Form f = Open();
-                HPTabItemRA ra = Tile<HPTabItemRA>(f);
-                TextBox address = Find<TextBox>(ra, "lblWebAddress");
-                Assert.Equal("Not configured", address.Text);
-                RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL, "https://home.example.org");
-                Assert.True(WaitFor(() => address.Text == "https://home.example.org"));
-                Assert.Equal("Modify", Find<LinkLabel>(ra, "linkConfigure").Text);
-                Click(Find<LinkLabel>(ra, "linkConfigure"));
-                Assert.Equal("OpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}", Asked());
-            }
+            Form f = Open();
+            HPTabItemRA ra = Tile<HPTabItemRA>(f);
+            TextBox address = Find<TextBox>(ra, "lblWebAddress");
+            Assert.Equal("Not configured", address.Text);
+            RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL, "https://home.example.org");
+            Assert.True(WaitFor(() => address.Text == "https://home.example.org"));
+            Assert.Equal("Modify", Find<LinkLabel>(ra, "linkConfigure").Text);
+            Click(Find<LinkLabel>(ra, "linkConfigure"));
+            Assert.Equal("OpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}", Asked());
         }
 
         [Fact]
@@ -146,14 +142,12 @@ namespace ConsoleTab.Tests
             File.WriteAllText(@"\Firefly Media Server\mt-daapd.conf", "[general]\nservername=Family Music\n");
             try
             {
-                {
-                    Form f = Open();
-                    HPTabItemDAAP daap = Tile<HPTabItemDAAP>(f);
-                    Assert.Equal("Family Music", Find<Label>(daap, "serverName").Text);
-                    Assert.Equal("Modify", Find<LinkLabel>(daap, "serverConfigLink").Text);
-                    // There is no such service here: it shows as disabled.
-                    Assert.Equal("Disabled", Find<Label>(daap, "serverStatus").Text);
-                }
+                Form f = Open();
+                HPTabItemDAAP daap = Tile<HPTabItemDAAP>(f);
+                Assert.Equal("Family Music", Find<Label>(daap, "serverName").Text);
+                Assert.Equal("Modify", Find<LinkLabel>(daap, "serverConfigLink").Text);
+                // There is no such service here: it shows as disabled.
+                Assert.Equal("Disabled", Find<Label>(daap, "serverStatus").Text);
             }
             finally { File.Delete(@"\Firefly Media Server\mt-daapd.conf"); }
         }
@@ -209,16 +203,14 @@ namespace ConsoleTab.Tests
             Registry.LocalMachine.CreateSubKey(KeyNames.REG_UNINSTALL + @"\" + installed).Close();
             try
             {
-                {
-                    Form f = Open();
-                    HPTabItemAI ai = Tile<HPTabItemAI>(f);
-                    Assert.Equal("1 add-in ready to install", Find<Label>(ai, "statusNew").Text);
-                    Assert.Equal("1 add-in installed", Find<Label>(ai, "statusInstalled").Text);
-                    Msi(Path.Combine(AddInsDir, "three.msi"), "{B0000000-0000-0000-0000-000000000003}");
-                    Assert.True(WaitFor(() => Find<Label>(ai, "statusNew").Text == "2 add-ins ready to install"));
-                    Click(Find<LinkLabel>(ai, "addinsLink"));
-                    Assert.Equal("OpenSettings {f9979845-1b26-445b-955c-bc8d6b2280fa}", Asked());
-                }
+                Form f = Open();
+                HPTabItemAI ai = Tile<HPTabItemAI>(f);
+                Assert.Equal("1 add-in ready to install", Find<Label>(ai, "statusNew").Text);
+                Assert.Equal("1 add-in installed", Find<Label>(ai, "statusInstalled").Text);
+                Msi(Path.Combine(AddInsDir, "three.msi"), "{B0000000-0000-0000-0000-000000000003}");
+                Assert.True(WaitFor(() => Find<Label>(ai, "statusNew").Text == "2 add-ins ready to install"));
+                Click(Find<LinkLabel>(ai, "addinsLink"));
+                Assert.Equal("OpenSettings {f9979845-1b26-445b-955c-bc8d6b2280fa}", Asked());
             }
             finally
             {
@@ -247,41 +239,39 @@ namespace ConsoleTab.Tests
         {
             Reset();
             RegistryHelper.SetBoolValue(A, KeyNames.REG_HPUPDATE, true);
-            {
-                Form f = Open();
-                ToolStripButton button = (ToolStripButton)Find<ToolStrip>(f, "consoleToolBar1").Items["assistantButton"];
-                button.PerformClick();
-                Pump(300);
-                Assistant a = Application.OpenForms.OfType<Assistant>().Single(x => x.Visible);
-                Assert.True(a.Visible);
-                Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_ASSIST, false));
-                Assert.Empty(a.Controls.Find("Step8Button", true));
-                Assert.Equal("GYYYYYY", Marks(a));
-                RegistryHelper.SetBoolValue(A, KeyNames.REG_LEARN, true);
-                Assert.True(WaitFor(() => Marks(a) == "GYYYYYG"));
+            Form f = Open();
+            ToolStripButton button = (ToolStripButton)Find<ToolStrip>(f, "consoleToolBar1").Items["assistantButton"];
+            button.PerformClick();
+            Pump(300);
+            Assistant a = Application.OpenForms.OfType<Assistant>().Single(x => x.Visible);
+            Assert.True(a.Visible);
+            Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_ASSIST, false));
+            Assert.Empty(a.Controls.Find("Step8Button", true));
+            Assert.Equal("GYYYYYY", Marks(a));
+            RegistryHelper.SetBoolValue(A, KeyNames.REG_LEARN, true);
+            Assert.True(WaitFor(() => Marks(a) == "GYYYYYG"));
 
-                Click(Find<Control>(a, "Step3Button"));
-                Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
-                Assert.Equal(2, RegistryHelper.GetIntValue(A, KeyNames.REG_STEP, -1));
-                Click(Find<LinkLabel>(a, "stepHelpLink"));
-                Drive(() => Find<Button>(a, "configureButton").PerformClick(), On("MessageBoxForm", m => m.Close()));
-                Assert.Equal("OpenHelp server.chm assistant_remote.htm\nOpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}",
-                    Asked());
-                Assert.False(a.Visible);
-                Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_REMOTE, false));
-                Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_RESTART, false));
-                Assert.False(RegistryHelper.GetBoolValue(A, KeyNames.REG_ASSIST, true));
+            Click(Find<Control>(a, "Step3Button"));
+            Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
+            Assert.Equal(2, RegistryHelper.GetIntValue(A, KeyNames.REG_STEP, -1));
+            Click(Find<LinkLabel>(a, "stepHelpLink"));
+            Drive(() => Find<Button>(a, "configureButton").PerformClick(), On("MessageBoxForm", m => m.Close()));
+            Assert.Equal("OpenHelp server.chm assistant_remote.htm\nOpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}",
+                Asked());
+            Assert.False(a.Visible);
+            Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_REMOTE, false));
+            Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_RESTART, false));
+            Assert.False(RegistryHelper.GetBoolValue(A, KeyNames.REG_ASSIST, true));
 
-                button.PerformClick();
-                Pump(300);
-                a = Application.OpenForms.OfType<Assistant>().Single(x => x.Visible);
-                Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
-                Assert.Equal("GYGYYYG", Marks(a));
-                Stopwatch w = Stopwatch.StartNew();
-                Drive(() => button.PerformClick());
-                Assert.True(w.Elapsed.TotalSeconds < 30, "the restart notice showed again");
-                Assert.False(a.Visible);
-            }
+            button.PerformClick();
+            Pump(300);
+            a = Application.OpenForms.OfType<Assistant>().Single(x => x.Visible);
+            Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
+            Assert.Equal("GYGYYYG", Marks(a));
+            Stopwatch w = Stopwatch.StartNew();
+            Drive(() => button.PerformClick());
+            Assert.True(w.Elapsed.TotalSeconds < 30, "the restart notice showed again");
+            Assert.False(a.Visible);
         }
 
         [Fact]
