@@ -67,7 +67,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
             // Tile type names are read from the "Tab" section; a key that is absent falls back to
             // the default passed to AddTabItem.
-            iniFile = new IniFile();
+            iniFile = new IniFile(this);
             iniFile.WorkingSection = "Tab";
             iniFile.Load();
 

@@ -44,11 +44,19 @@ namespace ConsoleTab.Tests
         /// <summary>Fresh state; each "section:key=value" is then written into the ini.</summary>
         public static void Reset(params string[] ini)
         {
-            // Hidden, not disposed: the tiles' device and registry pollers outlive a test.
+            // The light tile's device poller outlives the tile: it is let go of before the window goes.
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                f.Hide();
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\MellaDor", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft", false);
+            {
+                foreach (Control led in f.Controls.Find("HPTabItemLED", true))
+                {
+                    object brightness = led.GetType().GetField("brightness", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(led);
+                    if (brightness != null)
+                        ((HPMediaSmartServer.LEDBrightness)brightness).Changed = null;
+                }
+                f.Dispose();
+            }
+            Wipe(@"Software\MellaDor");
+            Wipe(@"SOFTWARE\Microsoft");
             RegistryHelper.SetIntValue(KeyNames.REG_HTTP_PORT, Port);
             RegistryHelper.SetIntValue(KeyNames.REG_OOBE, 2);
             RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_ASSISTANT, KeyNames.REG_ASSIST, false);
@@ -76,6 +84,25 @@ namespace ConsoleTab.Tests
             public Tee(TextWriter a, TextWriter b) { this.a = a; this.b = b; }
             public override System.Text.Encoding Encoding { get { return a.Encoding; } }
             public override void Write(char c) { lock (b) { a.Write(c); b.Write(c); } }
+        }
+
+        /// <summary>Deletes a key; the pollers of earlier windows may be reading it meanwhile.</summary>
+        static void Wipe(string key)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                    return;
+                }
+                catch (Exception)
+                {
+                    if (i == 20)
+                        throw;
+                    Pump(100);
+                }
+            }
         }
 
         public static void SetIni(string entry)

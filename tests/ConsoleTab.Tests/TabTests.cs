@@ -155,7 +155,7 @@ namespace ConsoleTab.Tests
         [Fact]
         public void WebShare_ConfiguredFromEmailType_ConfigureOpensSettingsOrWizardWithoutConsole()
         {
-            Reset();
+            Reset("email:type=");
             {
                 Form f = Open();
                 HPTabItemWS ws = Tile<HPTabItemWS>(f);
@@ -249,7 +249,8 @@ namespace ConsoleTab.Tests
             Assert.Empty(a.Controls.Find("Step8Button", true));
             Assert.Equal("GYYYYYY", Marks(a));
             RegistryHelper.SetBoolValue(A, KeyNames.REG_LEARN, true);
-            Assert.True(WaitFor(() => Marks(a) == "GYYYYYG"));
+            WaitFor(() => Marks(a) == "GYYYYYG");
+            Assert.Equal("GYYYYYG", Marks(a));
 
             Click(Find<Control>(a, "Step3Button"));
             Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
@@ -272,6 +273,15 @@ namespace ConsoleTab.Tests
             Drive(() => button.PerformClick());
             Assert.True(w.Elapsed.TotalSeconds < 30, "the restart notice showed again");
             Assert.False(a.Visible);
+
+            // The tool bar button shows when all seven are complete, the web share step by its e-mail setting.
+            Func<bool> complete = () => ((Bitmap)button.Image).GetPixel(8, 8).R < 100;
+            foreach (string flag in new[] { KeyNames.REG_USERACCOUNTS, KeyNames.REG_ADDINS, KeyNames.REG_MEDIASHARING })
+                RegistryHelper.SetBoolValue(A, flag, true);
+            Pump(1500);
+            Assert.False(complete());
+            SetIni("email:type=smtp");
+            Assert.True(WaitFor(complete));
         }
 
         [Fact]
