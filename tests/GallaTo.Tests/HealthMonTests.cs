@@ -74,6 +74,7 @@ namespace GallaTo.Tests
 
                 string notify = Path.Combine(run.At(@"data\.updates\"), ".notify");
                 File.WriteAllText(notify, "");
+                System.Threading.Thread.Sleep(1000);
                 File.Delete(notify);
                 Assert.True(ServiceRun.Until(() => Has(run.Notice(Id), "Severity=Info", "Header=No software updates available")));
                 File.WriteAllText(notify, "");

@@ -66,13 +66,16 @@ namespace GallaTo.Tests
         {
             Func<bool> requested = () => RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_CERTREQ, false);
             RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_CERTREQ, false);
+            RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_USE_CA, false);
             RegistryHelper.SetStringValue(KeyNames.REG_WHSTRANSPORT, "GUID", "{0E0C2B4A-1111-2222-3333-444455556666}");
             RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINGUID, "{E7BD49E3-8801-4189-AF0A-CDF13AF36CBF}");
             using (ServiceRun run = new ServiceRun(Ini("Enabled=False"), InstallFolder))
             {
                 run.Start("HPNetMon");
                 Func<string> programs = () => File.Exists(run.At("programs.log")) ? File.ReadAllText(run.At("programs.log")) : "";
-                Assert.True(ServiceRun.Until(() => RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_USE_CA, false)));
+                // At start it sets UseCA and looks at the flags once.
+                Assert.True(ServiceRun.Until(() => run.Log().Contains("Exiting TZO Registry Changed.")));
+                Assert.True(RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_USE_CA, false));
 
                 // Self-signed: made with makecert; binding it to the web server needs the Windows
                 // certificate store (CRYPT32), which is absent here, so the service gives up and clears.

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using HPConfiguration;
 
 namespace GallaTo.Tests
 {
@@ -39,8 +41,7 @@ namespace GallaTo.Tests
         /// <summary>Starts the service; a service this run started before is stopped first.</summary>
         public void Start(string name)
         {
-            if (service != null)
-                Call("OnStop", new object[0]);
+            Stop();
             service = Activator.CreateInstance(typeof(HPTZOLib.TzoLib).Assembly.GetType("GallaTo." + name), true);
             Call("OnStart", new object[] { new string[0] });
         }
@@ -86,16 +87,51 @@ namespace GallaTo.Tests
 
         private void Call(string method, object[] args)
         {
-            service.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(service, args);
+            service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+        }
+
+        private void Stop()
+        {
+            if (service != null)
+            {
+                Call("OnStop", new object[0]);
+                Quiet(service);
+            }
+        }
+
+        /// <summary>
+        /// The host process ends once its service stops; here the stopped service's registry
+        /// monitors, timers and folder watchers are stopped instead, so the next run is alone.
+        /// </summary>
+        private static void Quiet(object o)
+        {
+            foreach (FieldInfo f in o.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
+            {
+                object v = f.GetValue(o);
+                if (v is RegistryMonitor)
+                    ((RegistryMonitor)v).Stop();
+                else if (v is System.Timers.Timer)
+                    ((System.Timers.Timer)v).Stop();
+                else if (v is FileSystemWatcher)
+                    ((FileSystemWatcher)v).EnableRaisingEvents = false;
+                else if (v != null && v.GetType().Namespace == "GallaTo")
+                    Quiet(v);
+            }
         }
 
         public void Dispose()
         {
-            if (service != null)
-                Call("OnStop", new object[0]);
+            Stop();
             Environment.CurrentDirectory = oldDir;
             for (int i = 0; i < Variables.Length; i++)
                 Environment.SetEnvironmentVariable(Variables[i], oldValues[i]);
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 }
