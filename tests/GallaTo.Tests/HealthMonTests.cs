@@ -19,14 +19,7 @@ namespace GallaTo.Tests
 
         internal static bool Has(string notice, params string[] lines)
         {
-            if (notice == null)
-                return false;
-            foreach (string line in lines)
-            {
-                if (!notice.Contains(line))
-                    return false;
-            }
-            return true;
+            return notice != null && Array.TrueForAll(lines, notice.Contains);
         }
 
         private static string IniValue(string section, string key)
@@ -64,8 +57,8 @@ namespace GallaTo.Tests
         [Fact]
         public void UpdateNoticeFollowsTheNotifyFile()
         {
-            // Under Mono HP_DATA_DIR + @"\.updates\" is one folder name; the start-up check looks
-            // for the file named HP_DATA_DIR + @"\.updates\.notify" beside it.
+            // Under Mono the start-up check looks for the file named HP_DATA_DIR + @"\.updates\.notify"
+            // beside the watched folder HP_DATA_DIR + @"\.updates\".
             using (ServiceRun run = new ServiceRun(Ini, dir => File.WriteAllText(dir + @"/data\.updates\.notify", "")))
             {
                 run.Start("HPHealthMon");

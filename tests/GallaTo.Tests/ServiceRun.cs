@@ -7,16 +7,15 @@ using HPConfiguration;
 namespace GallaTo.Tests
 {
     /// <summary>
-    /// One service of GallaTo.exe started through its own OnStart, as the service host does, in a
-    /// scratch folder that is the working directory and holds the run's ini (HP_CONF_FILE), the host
-    /// stand-in's state (WHS_STUB_DIR), the sensor readings (SENSOR_STUB_FILE) and the host-program
-    /// log (HP_STUB_LOG). "$DIR" in the ini text stands for the folder.
+    /// A service of GallaTo.exe started through its OnStart in a scratch working folder holding its
+    /// ini ("$DIR" stands for the folder), host stand-in state, sensor readings and program log.
     /// </summary>
     internal sealed class ServiceRun : IDisposable
     {
         public readonly string Dir;
         private readonly string oldDir = Environment.CurrentDirectory;
         private static readonly string[] Variables = { "HP_CONF_FILE", "WHS_STUB_DIR", "SENSOR_STUB_FILE", "HP_STUB_LOG", "PATH" };
+        private static readonly string[] Files = { "test.ini", "whs", "sensors.txt", "programs.log" };
         private readonly string[] oldValues = Array.ConvertAll(Variables, Environment.GetEnvironmentVariable);
         private readonly long logStart;
         private object service;
@@ -27,10 +26,8 @@ namespace GallaTo.Tests
             Dir = Path.Combine(Path.GetTempPath(), "gallato-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             File.WriteAllText(Path.Combine(Dir, "test.ini"), ini.Replace("$DIR", Dir));
-            Environment.SetEnvironmentVariable("HP_CONF_FILE", Path.Combine(Dir, "test.ini"));
-            Environment.SetEnvironmentVariable("WHS_STUB_DIR", Path.Combine(Dir, "whs"));
-            Environment.SetEnvironmentVariable("SENSOR_STUB_FILE", Path.Combine(Dir, "sensors.txt"));
-            Environment.SetEnvironmentVariable("HP_STUB_LOG", Path.Combine(Dir, "programs.log"));
+            for (int i = 0; i < Files.Length; i++)
+                Environment.SetEnvironmentVariable(Variables[i], At(Files[i]));
             Environment.SetEnvironmentVariable("PATH", Stub("bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.CurrentDirectory = Dir;
             logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
@@ -38,7 +35,6 @@ namespace GallaTo.Tests
                 prepare(Dir);
         }
 
-        /// <summary>Starts the service; a service this run started before is stopped first.</summary>
         public void Start(string name)
         {
             Stop();
@@ -46,7 +42,6 @@ namespace GallaTo.Tests
             Call("OnStart", new object[] { new string[0] });
         }
 
-        /// <summary>A stand-in built under stubs/ (the test runs from tests/X/bin/Debug).</summary>
         public static string Stub(string path)
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServiceRun).Assembly.Location), "../../../../stubs", path));
@@ -57,14 +52,12 @@ namespace GallaTo.Tests
             return Path.Combine(Dir, name);
         }
 
-        /// <summary>The notice the host stand-in holds under this ID, or null.</summary>
         public string Notice(string id)
         {
             string file = At("whs/notifications/" + id);
             return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
-        /// <summary>What the services logged since this run began.</summary>
         public string Log()
         {
             using (FileStream fs = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -99,10 +92,7 @@ namespace GallaTo.Tests
             }
         }
 
-        /// <summary>
-        /// The host process ends once its service stops; here the stopped service's registry
-        /// monitors, timers and folder watchers are stopped instead, so the next run is alone.
-        /// </summary>
+        // The host process would end with its service; here its monitors, timers and watchers stop.
         private static void Quiet(object o)
         {
             foreach (FieldInfo f in o.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
