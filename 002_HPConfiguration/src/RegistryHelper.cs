@@ -11,23 +11,33 @@ namespace HPConfiguration
     /// </summary>
     public static class RegistryHelper
     {
+        /// <summary>
+        /// Mono's registry is not safe for threads that open the same key at once: every access
+        /// in this library holds this lock.
+        /// </summary>
+        internal static readonly object registryLock = new object();
+
         private static object GetValue(string key, string name) {
-            try {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key)) {
-                    if (rk != null) {
-                        return rk.GetValue(name);
+            lock (registryLock) {
+                try {
+                    using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key)) {
+                        if (rk != null) {
+                            return rk.GetValue(name);
+                        }
                     }
                 }
-            }
-            catch (Exception) {
-                // read as absent
+                catch (Exception) {
+                    // read as absent
+                }
             }
             return null;
         }
 
         private static void SetValue(string key, string name, object val, RegistryValueKind kind) {
-            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(key)) {
-                rk.SetValue(name, val, kind);
+            lock (registryLock) {
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(key)) {
+                    rk.SetValue(name, val, kind);
+                }
             }
         }
 
@@ -100,13 +110,15 @@ namespace HPConfiguration
         }
 
         public static bool KeyExists(string key) {
-            try {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key)) {
-                    return rk != null;
+            lock (registryLock) {
+                try {
+                    using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key)) {
+                        return rk != null;
+                    }
                 }
-            }
-            catch (Exception) {
-                return false;
+                catch (Exception) {
+                    return false;
+                }
             }
         }
 
@@ -114,9 +126,11 @@ namespace HPConfiguration
         /// Deletes a value; an absent key or value is no error.
         /// </summary>
         public static void DelteteValue(string key, string name) {
-            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key, true)) {
-                if (rk != null) {
-                    rk.DeleteValue(name, false);
+            lock (registryLock) {
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key, true)) {
+                    if (rk != null) {
+                        rk.DeleteValue(name, false);
+                    }
                 }
             }
         }

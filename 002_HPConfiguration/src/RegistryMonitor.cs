@@ -117,15 +117,17 @@ namespace HPConfiguration
 
         private string Snapshot() {
             StringBuilder sb = new StringBuilder();
-            try {
-                using (RegistryKey key = hive.OpenSubKey(subKey)) {
-                    if (key != null) {
-                        Append(sb, key, watchSubtree);
+            lock (RegistryHelper.registryLock) {
+                try {
+                    using (RegistryKey key = hive.OpenSubKey(subKey)) {
+                        if (key != null) {
+                            Append(sb, key, watchSubtree);
+                        }
                     }
                 }
-            }
-            catch (Exception) {
-                // unreadable reads as empty
+                catch (Exception) {
+                    // unreadable reads as empty
+                }
             }
             return sb.ToString();
         }
