@@ -196,34 +196,11 @@ namespace ConsoleTab.Tests
         }
 
         /// <summary>
-        /// Plays the user while show() runs its modal forms: each step acts on them in turn and
-        /// returns true once it has; forms still open after 60 s are closed.
+        /// Plays the user while show() runs its modal forms, as the update wizard's tests do.
         /// </summary>
         public static void Drive(Action show, params Func<bool>[] steps)
         {
-            int next = 0;
-            bool busy = false;
-            Stopwatch watch = Stopwatch.StartNew();
-            Timer timer = new Timer { Interval = 100 };
-            timer.Tick += delegate
-            {
-                if (busy)
-                    return;
-                busy = true;
-                try
-                {
-                    if (watch.Elapsed.TotalSeconds > 60)
-                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
-                            f.BeginInvoke(new MethodInvoker(f.Close));
-                    else if (next < steps.Length && steps[next]())
-                        next++;
-                }
-                finally { busy = false; }
-            };
-            timer.Start();
-            try { show(); }
-            finally { timer.Dispose(); }
-            Assert.Equal(steps.Length, next);
+            MediaSmartUpdate.Tests.Ui.Drive(show, steps);
         }
 
         /// <summary>A step that acts on the first open modal form of type T (by type name).</summary>
