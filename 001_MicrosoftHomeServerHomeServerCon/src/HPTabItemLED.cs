@@ -66,8 +66,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
         {
             if (theme != null)
             {
-                themeLabel.Text = theme.Name;
                 theme.RunningTheme = trackLED.Value;
+                themeLabel.Text = theme.Name;
             }
             else
                 brightness.Brightness = trackLED.Value;

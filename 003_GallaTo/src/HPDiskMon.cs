@@ -708,6 +708,7 @@ namespace GallaTo
                     {
                         log.Warn("Webshare user report failed: " + response.StatusDescription);
                     }
+                    response.Close();
                 }
                 catch (Exception e)
                 {

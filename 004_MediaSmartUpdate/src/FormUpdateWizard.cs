@@ -634,6 +634,15 @@ namespace MediaSmartUpdate {
             this.FormUpdateWizard_KeyUp(sender, e);
         }
 
+        /// <summary>
+        /// The updater outlives its wizards (the console keeps one for every Install), so a closed
+        /// wizard stops hearing it; the connect and progress pages subscribe again when shown.
+        /// </summary>
+        private void FormUpdateWizard_FormClosed(object sender, FormClosedEventArgs e) {
+            parent.StatusUpdated -= this.wizardStatusUpdatedHandler;
+            parent.CatalogReceived -= this.wizardCatalogRcvdHandler;
+        }
+
         private void wizardSelectPackagePage_CloseFromNext(object sender, PageEventArgs e) {
 		    msuWizard.AdvancedEnabled = false;
 		    msuWizard.AdvancedVisible = false;
@@ -906,6 +915,7 @@ namespace MediaSmartUpdate {
             this.Name = "FormUpdateWizard";
             this.TopMost = true;
             this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.FormUpdateWizard_KeyUp);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FormUpdateWizard_FormClosed);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.msuWizard.ResumeLayout(false);
             this.wizardSelectInstallPage.ResumeLayout(false);

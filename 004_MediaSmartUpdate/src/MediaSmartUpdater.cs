@@ -1064,9 +1064,9 @@ namespace MediaSmartUpdate
 					log.Info("Launching file " + filename);
 					Process CommandProcess = new Process();
 					ProcessStartInfo CommandStartInfo = new ProcessStartInfo();
-					// The bare file name is started with the download's folder as the working
-					// directory.
-					CommandStartInfo.FileName = Path.GetFileName(filename);
+					// The file is started by its full path, with the download's folder as the
+					// working directory.
+					CommandStartInfo.FileName = Path.GetFullPath(filename);
 					CommandStartInfo.WorkingDirectory = Path.GetDirectoryName(filename);         
 					CommandProcess.StartInfo = CommandStartInfo;
 					CommandProcess.Start();     //This will execute our download...

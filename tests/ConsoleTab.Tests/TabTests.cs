@@ -80,7 +80,17 @@ namespace ConsoleTab.Tests
                 Assert.Equal(checks + 1, Requests("catalog?force=true"));
                 LinkLabel install = Find<LinkLabel>(su, "lnkInstall");
                 Assert.True(install.Enabled);
-                Drive(() => Click(install), CancelWizard(0));
+                // Each Install fetches the downloaded update and its wizard closes when done; the
+                // second Install too.
+                string update = Path.Combine(Dir, "msu-packages", "update-2.0.exe");
+                File.Copy(typeof(Gui.Wizard.Wizard).Assembly.Location, update);
+                int asked = Requests("updatefile?downloaded=true");
+                for (int i = 1; i <= 2; i++)
+                {
+                    Drive(() => Click(install));
+                    Assert.Equal(asked + i, Requests("updatefile?downloaded=true"));
+                }
+                File.Delete(update);
 
                 LinkLabel revoke = Find<LinkLabel>(su, "linkLabelRevoke");
                 Assert.True(revoke.Enabled);
@@ -112,6 +122,7 @@ namespace ConsoleTab.Tests
             Assert.True(bar.Maximum > 0);
             Slide(bar, bar.Maximum);
             Assert.Equal(bar.Maximum, reg(KeyNames.REG_LED_THEME));
+            Assert.Equal(new HPMediaSmartServer.LEDTheme(false).Name, Find<Label>(led, "themeLabel").Text);
             Assert.Equal(3, reg(KeyNames.REG_LED_BRIGHTNESS));
 
             Click(image);

@@ -236,12 +236,18 @@ namespace GallaTo.Tests
         }
 
         [Fact]
-        public void ChangedLoginNamesReportTheUsers()
+        public void ChangedLoginNamesAndHostUsersReportTheUsers()
         {
             int before = f.Count("/users?");
             File.WriteAllText("conf.ini", File.ReadAllText("conf.ini").Replace("ServerLoginNames=", "ServerLoginNames=alice,bob"));
             Assert.True(DiskMonFixture.Until(() => f.Count("/users?") > before));
             Assert.Equal(1, f.Count("/MediaSmartUpdate/rest/users?username=alice&username=bob&firstname=Alice&firstname=Bob&lastname=Adams&lastname=Brown&manager=True&manager=False"));
+            // A third host user and the next change of names are reported too: each report lets
+            // its connection go.
+            File.AppendAllText(Path.Combine(f.Whs, "users"), "carol\tCarol\tClark\tFalse\n");
+            Assert.True(DiskMonFixture.Until(() => f.Count("username=carol") == 1));
+            File.WriteAllText("conf.ini", File.ReadAllText("conf.ini").Replace("ServerLoginNames=alice,bob", "ServerLoginNames=bob"));
+            Assert.True(DiskMonFixture.Until(() => f.Count("username=carol") == 2));
         }
 
         [Fact]

@@ -84,10 +84,13 @@ namespace GallaTo.Tests
                 Assert.True(ServiceRun.Until(() => programs().Contains(" makecert ") && !requested()));
                 Assert.Contains(" certutil -delstore HPMSSKeys LOCALHOST", programs());
 
-                // From the CA: the request file is made with certreq.
+                // From the CA: the request file is made with certreq, and the provider's library, a
+                // licence server's, refuses the request.
                 RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_USE_CA, true);
                 RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_CERTREQ, true);
                 Assert.True(ServiceRun.Until(() => programs().Contains(" certreq.exe -new TZOCert.inf TZOCert.csr") && !requested()));
+                Assert.Contains("DEBUG [HPNetMon] Cert request failed: REFUSED", run.Log());
+                Assert.DoesNotContain("Retrieving certficate", run.Log());
             }
         }
     }

@@ -54,12 +54,21 @@ namespace GallaTo.Tests
 
         public string Notice(string id)
         {
-            string file = At("whs/notifications/" + id);
-            return File.Exists(file) ? File.ReadAllText(file) : null;
+            // A notice that is reposted is gone for a moment (removed, then added again).
+            try
+            {
+                return File.ReadAllText(At("whs/notifications/" + id));
+            }
+            catch (IOException)
+            {
+                return null;
+            }
         }
 
         public string Log()
         {
+            if (!File.Exists(LogFile))
+                return "";
             using (FileStream fs = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader reader = new StreamReader(fs))
             {

@@ -83,7 +83,17 @@ namespace MediaSmartUpdate.Tests
         static Service()
         {
             Directory.CreateDirectory(Packages);
-            File.Copy(typeof(Gui.Wizard.Wizard).Assembly.Location, Path.Combine(Packages, "update-2.0.exe"));
+            // The update is a small program signed by the publisher under a test root, which the
+            // run's own trust store (XDG_CONFIG_HOME, read by Mono from its first check) trusts.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
+            File.WriteAllText(Path.Combine(Dir, "update.cs"), "class Update { static void Main() { System.IO.File.WriteAllText(\"ran.txt\", \"\"); } }");
+            Run(Dir, "mcs", "-out:update-2.0.exe update.cs");
+            Run(Dir, "makecert", "-n \"CN=Test Root\" -r -sv root.pvk root.cer");
+            Run(Dir, "makecert", "-n \"CN=MellaDor\" -iv root.pvk -ic root.cer -eku 1.3.6.1.5.5.7.3.3 -sv pub.pvk pub.cer");
+            Run(Dir, "cert2spc", "pub.cer pub.spc");
+            Run(Dir, "signcode", "-spc pub.spc -v pub.pvk -a sha1 update-2.0.exe");
+            Run(Dir, "certmgr", "-add -c Trust root.cer");
+            File.Move(Path.Combine(Dir, "update-2.0.exe"), Path.Combine(Packages, "update-2.0.exe"));
             int port = FreePort();
             RegistryHelper.SetIntValue(KeyNames.REG_HTTP_PORT, port);
             Host = new UpdateServiceHost(port, Packages, Data);
@@ -97,6 +107,14 @@ namespace MediaSmartUpdate.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        public static void Run(string dir, string tool, string args)
+        {
+            Process p = Process.Start(new ProcessStartInfo(tool, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
+            p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
         }
 
         public static int Requests(string part)

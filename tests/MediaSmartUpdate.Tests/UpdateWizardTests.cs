@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -17,7 +16,7 @@ namespace MediaSmartUpdate.Tests
         static readonly ResourceManager Res = new ResourceManager("MediaSmartUpdate.Properties.Resources", typeof(MediaSmartUpdater).Assembly);
 
         [Fact]
-        public void OnlineUpdate_DownloadsTickedPackage_UnsignedFileEndsWithInvalidSignature()
+        public void OnlineUpdate_DownloadsTickedPackage_SignedFileIsStartedAndNotifyDeleted()
         {
             string temp = Path.Combine(Service.Dir, "temp");
             Directory.CreateDirectory(temp);
@@ -52,9 +51,14 @@ namespace MediaSmartUpdate.Tests
             Assert.Equal("update-2.0", title);
             Assert.Equal(100, percent);
             Assert.True(File.Exists(Path.Combine(temp, "update-2.0.exe")));
-            Assert.Contains(Res.GetString("InvalidSignature"), messages);
-            Assert.True(File.Exists(Service.Host.NotifyFile));
-            Assert.Equal(0, Service.Requests("DELETE"));
+            Assert.Contains(Res.GetString("UpdateLaunched"), messages);
+            Assert.DoesNotContain(Res.GetString("InvalidSignature"), messages);
+            Assert.False(File.Exists(Service.Host.NotifyFile));
+            Assert.Equal(1, Service.Requests("DELETE"));
+            // The update ran by its full path in the download folder, where it leaves its mark.
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(temp, "ran.txt")); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.True(File.Exists(Path.Combine(temp, "ran.txt")));
         }
 
         [Fact]
@@ -62,6 +66,7 @@ namespace MediaSmartUpdate.Tests
         {
             string unsigned = Path.Combine(Service.Dir, "local-update.exe");
             File.Copy(typeof(Gui.Wizard.Wizard).Assembly.Location, unsigned, true);
+            int deletes = Service.Requests("DELETE");
             MediaSmartUpdater msu = new MediaSmartUpdater(false);
             GC.SuppressFinalize(msu);
             List<string> captions = new List<string>();
@@ -111,7 +116,7 @@ namespace MediaSmartUpdate.Tests
 
             Assert.Equal(new[] { typeof(FileNotFoundException).ToString(), typeof(InvalidDataException).ToString() }, captions);
             Assert.True(Service.Requests("/cancelupdate") > cancels);
-            Assert.Equal(0, Service.Requests("DELETE"));
+            Assert.Equal(deletes, Service.Requests("DELETE"));
         }
 
         [Fact]
@@ -168,23 +173,16 @@ namespace MediaSmartUpdate.Tests
             string unsigned = Path.Combine(dir, "unsigned.exe"), other = Path.Combine(dir, "other.exe");
             File.Copy(typeof(Gui.Wizard.Wizard).Assembly.Location, unsigned);
             File.Copy(unsigned, other);
-            Run(dir, "makecert", "-n \"CN=Other Publisher\" -r -sv o.pvk o.cer");
-            Run(dir, "cert2spc", "o.cer o.spc");
-            Run(dir, "signcode", "-spc o.spc -v o.pvk -a sha1 other.exe");
+            // Signed under no trusted root, though the run's store trusts the publisher's root.
+            Service.Run(dir, "makecert", "-n \"CN=Other Publisher\" -r -sv o.pvk o.cer");
+            Service.Run(dir, "cert2spc", "o.cer o.spc");
+            Service.Run(dir, "signcode", "-spc o.spc -v o.pvk -a sha1 other.exe");
             Assert.Contains("Other Publisher", X509Certificate.CreateFromSignedFile(other).Subject);
 
             HpAppLog log = new HpAppLog("test");
             Assert.False(Verify.VerifyHPSignature(unsigned, log));
             Assert.False(Verify.VerifyHPSignature(other, log));
             Assert.False(Verify.VerifyHPSignature(Path.Combine(dir, "missing.exe"), log));
-        }
-
-        static void Run(string dir, string tool, string args)
-        {
-            Process p = Process.Start(new ProcessStartInfo(tool, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
         }
     }
 }
