@@ -15,6 +15,7 @@ namespace HPConfiguration
         private const int pollInterval = 500;
         private static readonly Dictionary<string, string> lastReported = new Dictionary<string, string>();
         private readonly object timerLock = new object();
+        private readonly object pollLock = new object();
         private string fileName;
         private string stamp;
         private Timer timer;
@@ -27,7 +28,7 @@ namespace HPConfiguration
                     lastReported[fileName] = stamp;
                 }
             }
-            timer = new Timer(Poll, null, pollInterval, Timeout.Infinite);
+            timer = new Timer(Poll, null, pollInterval, pollInterval);
         }
 
         private string Stamp() {
@@ -38,7 +39,14 @@ namespace HPConfiguration
             return fi.LastWriteTimeUtc.Ticks + "/" + fi.Length;
         }
 
+        /// <summary>
+        /// The timer is periodic and a poll still running lets the next one pass: under Mono, a
+        /// timer changed from its own callback can hang the process at exit.
+        /// </summary>
         private void Poll(object state) {
+            if (!Monitor.TryEnter(pollLock)) {
+                return;
+            }
             try {
                 string now = Stamp();
                 if (now != stamp) {
@@ -57,10 +65,8 @@ namespace HPConfiguration
             catch (Exception) {
                 // the next poll tries again
             }
-            lock (timerLock) {
-                if (timer != null) {
-                    timer.Change(pollInterval, Timeout.Infinite);
-                }
+            finally {
+                Monitor.Exit(pollLock);
             }
         }
 

@@ -407,8 +407,9 @@ namespace MediaSmartUpdate {
             if (this.msuWizard.PageIndex == (int)PAGE_INDEXES.PROGRESS) {
                 // A 404 on the download falls back to a status request against the MSU_STATUS
                 // address for the host of searchUrl. When that request completes on the progress
-                // page, wizard_StatusRunComplete issues the download again.
-                if (e.Error != null && e.Error.ToString().Contains("404")) {
+                // page, wizard_StatusRunComplete issues the download again. The message is read, not
+                // the stack trace, whose assembly ids under Mono may hold "404" too.
+                if (e.Error != null && e.Error.Message.Contains("404")) {
                     parent.StatusUpdated += this.wizardStatusUpdatedHandler;
 
                     Uri uri = new Uri(this.searchUrl);
