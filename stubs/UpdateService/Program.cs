@@ -59,11 +59,11 @@ namespace UpdateService
             HttpListenerRequest req = ctx.Request;
             string path = req.Url.AbsolutePath.TrimEnd('/');
             string lower = path.ToLowerInvariant();
-            File.AppendAllText(Path.Combine(data, "requests.log"), req.HttpMethod + " " + req.Url.PathAndQuery + "\n");
             try
             {
                 lock (sync)
                 {
+                    File.AppendAllText(Path.Combine(data, "requests.log"), req.HttpMethod + " " + req.Url.PathAndQuery + "\n");
                     if (lower.Contains("/updatefile/"))
                         SendFile(ctx, Path.Combine(packages, Path.GetFileName(Uri.UnescapeDataString(path))));
                     else if (lower.EndsWith("/updatefile"))
