@@ -230,6 +230,7 @@ namespace MediaSmartUpdate {
             form.Text = Resources.SharesBrowserTitle;
             form.ShowDialog();
             this.txtInstallFile.Text = form.SelectedPath;
+            form.Dispose();
         }
 
         /// <summary>
@@ -408,8 +409,10 @@ namespace MediaSmartUpdate {
                 // A 404 on the download falls back to a status request against the MSU_STATUS
                 // address for the host of searchUrl. When that request completes on the progress
                 // page, wizard_StatusRunComplete issues the download again. The message is read, not
-                // the stack trace, whose assembly ids under Mono may hold "404" too.
+                // the stack trace, whose assembly ids under Mono may hold "404" too. The progress
+                // page has subscribed already, so it is removed first to keep one subscription.
                 if (e.Error != null && e.Error.Message.Contains("404")) {
+                    parent.StatusUpdated -= this.wizardStatusUpdatedHandler;
                     parent.StatusUpdated += this.wizardStatusUpdatedHandler;
 
                     Uri uri = new Uri(this.searchUrl);
@@ -474,7 +477,7 @@ namespace MediaSmartUpdate {
             // on the marquee, unless the status contains UNKNOWN.
             if (pct > 0) {
                 Marquee = false;
-            } else if (!e.status.ToUpper().Contains("UNKNOWN")) {
+            } else if (e.status == null || !e.status.ToUpper().Contains("UNKNOWN")) {
                 if (pct < 1 || pct >= 100) {
                     Marquee = true;
                 }
@@ -498,7 +501,7 @@ namespace MediaSmartUpdate {
                     //	reload
                     parent.CancelCheck();
 
-                    if (!e.status.ToUpper().Contains("COMPLETE")) {
+                    if (e.status == null || !e.status.ToUpper().Contains("COMPLETE")) {
                         this.Invoke(new CloseDelegate(Close));
                     }
                 } catch (Exception) {

@@ -675,8 +675,9 @@ namespace MediaSmartUpdate
             if (args == null)
                 return;
 
-            // Worker cancellation is passed on to the downloader at each progress event.
-            if (downloader.CancellationPending)
+            // Worker cancellation, or a worker field that CancelCheck has nulled, is passed on to
+            // the downloader at each progress event.
+            if (downloader == null || downloader.CancellationPending)
                 ((FileDownloader)fdl).Cancel = true;
             
             // ShowWizardDialog returns early while the wizard is visible, so repeated progress
@@ -723,8 +724,8 @@ namespace MediaSmartUpdate
             finally
             {
                 // Runs even when status handling throws, so worker cancellation still reaches the
-                // downloader.
-                if (downloader.CancellationPending)
+                // downloader. A worker field that CancelCheck has nulled counts as cancelled.
+                if (downloader == null || downloader.CancellationPending)
                     ((FileDownloader)fdl).Cancel = true;
             }
         }
@@ -738,7 +739,7 @@ namespace MediaSmartUpdate
             downloadComplete = true;
             //If the call was cancelled, don't do anything else.
             if ((wizard != null && wizard.Cancelled) ||
-                (downloader.CancellationPending || ((FileDownloader)fdl).Cancel))
+                (downloader == null || downloader.CancellationPending || ((FileDownloader)fdl).Cancel))
                 return;
 
             // A missing, unnamed or zero-length download is never launched.

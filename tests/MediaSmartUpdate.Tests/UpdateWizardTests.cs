@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
@@ -12,7 +13,7 @@ namespace MediaSmartUpdate.Tests
 {
     public class UpdateWizardTests
     {
-        const int SELECT = 0, CONNECTING = 1, AVAILABLE = 2;
+        const int SELECT = 0, CONNECTING = 1, AVAILABLE = 2, PROGRESS = 3;
         static readonly ResourceManager Res = new ResourceManager("MediaSmartUpdate.Properties.Resources", typeof(MediaSmartUpdater).Assembly);
 
         [Fact]
@@ -61,6 +62,88 @@ namespace MediaSmartUpdate.Tests
             Assert.True(File.Exists(Path.Combine(temp, "ran.txt")));
         }
 
+        /// <summary>Ticks only the package with the title on the package page, then Next.</summary>
+        static Func<bool> Pick(string title)
+        {
+            return () =>
+            {
+                FormUpdateWizard w = Ui.OpenWizard(AVAILABLE);
+                XPTable.Models.Table table = w == null ? null : Ui.Find<XPTable.Models.Table>(w, "tablePackages");
+                if (table == null || table.TableModel == null)
+                    return false;
+                foreach (XPTable.Models.Row row in table.TableModel.Rows)
+                    row.Cells[0].Checked = row.Cells[0].Text == title;
+                Ui.Post(w, Ui.Wizard(w).btnNext.PerformClick);
+                return true;
+            };
+        }
+
+        [Fact]
+        public void OnlineUpdate_CheckCancelledWhileDownloading_EndsWithoutError()
+        {
+            string temp = Path.Combine(Service.Dir, "temp-cancel");
+            Directory.CreateDirectory(temp);
+            Environment.SetEnvironmentVariable("TEMP", temp);
+            MediaSmartUpdater msu = new MediaSmartUpdater(false);
+            GC.SuppressFinalize(msu);
+            List<string> messages = new List<string>();
+            bool cancelled = false;
+            // The check is cancelled at the download's first progress, while the file is open.
+            msu.StatusUpdated += (s, e) =>
+            {
+                lock (messages)
+                    messages.AddRange(e.messages);
+                if (e.status == "IN_PROGRESS" && !cancelled)
+                {
+                    cancelled = true;
+                    msu.CancelCheck();
+                }
+            };
+            Ui.Drive(() => msu.CheckForSoftwareUpdate(new URLs().MSU_FORCE_UPDATE_CHECK), Pick("update-2.0"));
+
+            Assert.True(cancelled);
+            Assert.Contains(Pantheon.Software.Networking.FileDownloader.CancelledMessage, messages);
+            Assert.DoesNotContain(messages, m => m.Contains(typeof(NullReferenceException).Name));
+            Assert.False(File.Exists(Path.Combine(temp, "update-2.0.exe")));
+        }
+
+        [Fact]
+        public void OnlineUpdate_PackageGone_StatusPolledUntilCancel_ClosedWizardStopsHearing()
+        {
+            string gone = Path.Combine(Service.Packages, "zz-gone.exe");
+            File.WriteAllText(gone, "");
+            MediaSmartUpdater msu = new MediaSmartUpdater(false);
+            GC.SuppressFinalize(msu);
+            int polls = 0;
+            Ui.Drive(() => msu.CheckForSoftwareUpdate(new URLs().MSU_FORCE_UPDATE_CHECK),
+                () =>
+                {
+                    if (Ui.OpenWizard(AVAILABLE) == null)
+                        return false;
+                    File.Delete(gone);
+                    return true;
+                },
+                Pick("zz-gone"),
+                () =>
+                {
+                    if (Service.Requests("updatefile/zz-gone") == 0)
+                        return false;
+                    polls = Service.Requests("rest/status");
+                    return true;
+                },
+                () =>
+                {
+                    // the 404 falls back to polling the status
+                    FormUpdateWizard w = Ui.OpenWizard(PROGRESS);
+                    if (w == null || Service.Requests("rest/status") <= polls)
+                        return false;
+                    Ui.Post(w, Ui.Wizard(w).btnCancel.PerformClick);
+                    return true;
+                });
+
+            Assert.Null(typeof(MediaSmartUpdater).GetField("StatusUpdated", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(msu));
+        }
+
         [Fact]
         public void InstallFromFile_MissingAndUnsignedFilesShownInMessageBox_CancelTellsService()
         {
@@ -71,6 +154,7 @@ namespace MediaSmartUpdate.Tests
             GC.SuppressFinalize(msu);
             List<string> captions = new List<string>();
             int cancels = 0;
+            XpressShared.frmFileBrowser browser = null;
             Func<string, Func<bool>> install = path => () =>
             {
                 FormUpdateWizard w = Ui.OpenWizard(SELECT);
@@ -102,6 +186,26 @@ namespace MediaSmartUpdate.Tests
                     Ui.Post(w, Ui.Wizard(w).btnAdvanced.PerformClick);
                     return true;
                 },
+                () =>
+                {
+                    FormUpdateWizard w = Ui.OpenWizard(SELECT);
+                    if (w == null)
+                        return false;
+                    Ui.Post(w, () =>
+                    {
+                        Ui.Find<RadioButton>(w, "btnSelectFile").Checked = true;
+                        Ui.Find<Button>(w, "btnBrowse").PerformClick();
+                    });
+                    return true;
+                },
+                () =>
+                {
+                    browser = Ui.Forms().OfType<XpressShared.frmFileBrowser>().FirstOrDefault();
+                    if (browser == null)
+                        return false;
+                    Ui.Post(browser, browser.Close);
+                    return true;
+                },
                 install(Path.Combine(Service.Dir, "missing.exe")), closeMessage,
                 install(unsigned), closeMessage,
                 () =>
@@ -114,6 +218,7 @@ namespace MediaSmartUpdate.Tests
                     return true;
                 });
 
+            Assert.True(browser.IsDisposed);
             Assert.Equal(new[] { typeof(FileNotFoundException).ToString(), typeof(InvalidDataException).ToString() }, captions);
             Assert.True(Service.Requests("/cancelupdate") > cancels);
             Assert.Equal(deletes, Service.Requests("DELETE"));
