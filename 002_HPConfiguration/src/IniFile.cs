@@ -38,9 +38,10 @@ namespace HPConfiguration
         {
             // attempt to open/create the file, try a few times if we have to
             FileStream fs = null;
-            // Five attempts, i from 4 down to 0. Only UnauthorizedAccessException waits 200 ms and
-            // retries, so the worst case is about one second. FileNotFoundException stops at once.
-            // Any other exception, IOException included, propagates to the caller.
+            // Five attempts, i from 4 down to 0. UnauthorizedAccessException and any other
+            // IOException, such as a sharing violation while another process writes the file, wait
+            // 200 ms and retry, so the worst case is about one second. FileNotFoundException stops
+            // at once. Any other exception propagates to the caller.
             for(int i=4; i >= 0; i--) {
                 try {
                     fs = new FileStream(aFileName, mode, access, share);
@@ -51,11 +52,15 @@ namespace HPConfiguration
                 catch (UnauthorizedAccessException) { // might try again when file is in use
                     Thread.Sleep(200);
                 }
+                catch (IOException) { // sharing violation: the file is in use
+                    Thread.Sleep(200);
+                }
                 if (fs != null) {
                     break;
                 }
             }
-            // Null means the file was not found or access was still denied after every attempt.
+            // Null means the file was not found, or access was still denied or the file still in
+            // use after every attempt.
             return fs;
         }
 
@@ -216,7 +221,8 @@ namespace HPConfiguration
             // they are. Keys found there get new values, missing keys are inserted right after its
             // header, and an absent section is appended. If the file cannot be opened, the
             // StreamReader throws, the error is logged and nothing is written. This never creates
-            // the file.
+            // the file: a missing file only logs, while any other failure is thrown on to the
+            // caller.
             try {
                 // detect text file encoding
                 Encoding encoding = FileEncoding(fileName, log);
@@ -302,8 +308,10 @@ namespace HPConfiguration
                 sw.Dispose();
             }
             catch (Exception ex) {
-                // Write errors end here, so callers never see an exception from this method.
                 log.Error(ex.Message, ex);
+                if (File.Exists(fileName)) {
+                    throw;
+                }
             }
         }
 
@@ -607,7 +615,17 @@ namespace HPConfiguration
             string serverName = RegistryHelper.GetStringValue(KeyNames.REG_WHSTRANSPORT + @"\Server", "Name", String.Empty);
             // Writes only a non-empty name, so a missing registry value leaves the file untouched.
             if (serverName != null && serverName != String.Empty) {
-                WritePrivateProfileString("Login", "ServerName", serverName, configFileName);
+                try {
+                    mutex.WaitOne();
+                    WritePrivateProfileString("Login", "ServerName", serverName, configFileName);
+                }
+                catch (Exception) {
+                    // Logged by WriteWorkingSection. The Login constructor still loads a file it
+                    // cannot write.
+                }
+                finally {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 
@@ -672,6 +690,7 @@ namespace HPConfiguration
                         // other failure.
                         RegistryKey tkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(KeyNames.REG_TRANSPORTSVR);
                         object name = tkey.GetValue("Name");
+                        tkey.Close();
                         if (name == null || name.ToString() == string.Empty) {
                             throw new Exception("server name is missing");
                         }
@@ -679,7 +698,6 @@ namespace HPConfiguration
                         WritePrivateProfileString("Webshare", "LocalDomainUrl",
                             name.ToString(),
                             configFileName);
-                        tkey.Close();
                     }
                     catch (Exception ex) {
                         string msg = @"Error updating [Webshare] LocalDomainUrl in " + configFileName

@@ -111,6 +111,25 @@ namespace HPConfiguration.Tests
         }
 
         [Fact]
+        public void FileOpenInAnotherWriter_ReadWaitsForIt_SaveThatCannotWriteThrows() {
+            Write("[Server]\nModel=ex480\n", Encoding.ASCII);
+            IniFile ini = new IniFile(Sections.SERVER, false);
+            FileStream other = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None);
+            ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(300); other.Dispose(); });
+            Assert.Equal("ex480", new IniFile(Sections.SERVER, false).GetString("Model"));
+
+            // held longer than the retries: nothing is written, and Save says so
+            ini.SetString("Model", "ex490");
+            using (new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None)) {
+                Assert.ThrowsAny<Exception>(() => ini.Save());
+            }
+            Assert.Equal(new[] { "[Server]", "Model=ex480" }, Lines());
+            // a file that is not there is left alone, as before
+            ini.ConfigFileName = file + ".missing";
+            ini.Save();
+        }
+
+        [Fact]
         public void GetBooleanAndGetInt_ConvertTextOrGiveDefault() {
             Write("[MCPC]\nEnabled=YES\nDebug=no\nStoragePercent=42\nBad=x\nHuge=3000000000\n", Encoding.ASCII);
             IniFile ini = new IniFile(Sections.MCPC, false);
