@@ -9,7 +9,7 @@ namespace GallaTo
     {
         private const uint PKCS_7_ASN_ENCODING = 0x00010000;
         private const uint X509_ASN_ENCODING = 0x00000001;
-        private const uint CERT_FIND_SUBJECT_STR = (7 << 16 | 0x00000001);
+        private const uint CERT_FIND_SUBJECT_STR = (8 << 16 | 0x00000007);
         private const uint CERT_SYSTEM_STORE_LOCAL_MACHINE = (0x00020000);
 
         private const uint CERT_STORE_PROV_SYSTEM_A = 9;

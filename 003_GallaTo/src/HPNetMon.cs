@@ -113,7 +113,8 @@ namespace GallaTo
 
         private void ClearNotification()
         {
-            tzoNotification.Remove();
+            if (tzoNotification != null)
+                tzoNotification.Remove();
         }
 
         /// <summary>
@@ -147,8 +148,8 @@ namespace GallaTo
                 }
 
                 InitializeNotification();
-                // Started after the notification exists; the handler can run here on the worker
-                // thread before the first Execute.
+                // Started after the notification exists; the start-up check runs on a pool thread,
+                // so a certificate still pending does not hold back the first Execute.
                 InitializeCertMonitor();
             
                 do
@@ -265,7 +266,7 @@ namespace GallaTo
             certMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS_TZO, OnRegChanged);
             certMon2 = RegistryHelper.MonitorKey("SOFTWARE\\Microsoft\\Windows Home Server\\Website Manager", OnRegChanged);
             // When this service starts, look for changes anyway (in case we have missed a change during a restart...)
-            OnRegChanged(null, null);
+            ThreadPool.QueueUserWorkItem(delegate { OnRegChanged(null, null); });
         }
 
         /// <summary>
@@ -339,9 +340,12 @@ namespace GallaTo
 
                     // Generate the CSR we will send to tzo
                     log.Debug("Generating the CSR for " + tzo.GetDomain());
-                    // GenerateCSR returns an empty string on failure, and that empty CSR is still
-                    // sent.
+                    // GenerateCSR returns an empty string on failure; then nothing is sent.
                     string csr = GenerateCSR(tzo.GetDomain());
+                    if (csr.Length == 0)
+                    {
+                        return;
+                    }
 
                     log.Debug("Calling TzoRequestSSLCert(" + tzo.GetDomain() + ")");
                     int result = TzoRequestSSLCert(tzo.GetKey(), tzo.GetDomain(), "", "", "", "", "", csr, stringBuilderReturn);
@@ -457,8 +461,8 @@ namespace GallaTo
         }
 
         /// <summary>
-        /// Polls every 5 seconds while the native call returns 0; there is no limit, so a request
-        /// that stays pending blocks this thread.
+        /// Polls every 5 seconds while the native call returns 0, until the certificate is ready or
+        /// the service stops.
         /// </summary>
         private int GetSSLCert(HPTZOLib.TzoLib tzo)
         {
@@ -468,7 +472,10 @@ namespace GallaTo
             while ((result = TzoGetSSLCert(tzo.GetKey(), stringBuilderReturn))==0)
             {
                 log.Debug("Waiting for cert, sleep 5 seconds...");
-                Thread.Sleep( 5000);
+                if (m_shutdownEvent.WaitOne( 5000, false))
+                {
+                    break;
+                }
             }
 
             // Only on 1 is the certificate written, accepted and bound to IIS; any other code is
@@ -675,7 +682,7 @@ namespace GallaTo
                                 " -sr localmachine " +
                                 " -eku 1.3.6.1.5.5.7.3.1" +
                                 " -m 600 -b " +
-                                today.ToString("MM/dd/yyyy") +
+                                today.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture) +
                                 " -a sha1 " +
                                 " -sk \"" + gKeyContainer.ToString("D") + "\" " +
                                 " -sky exchange" +

@@ -1,14 +1,17 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
 using HPConfiguration;
 using Xunit;
 
 namespace GallaTo.Tests
 {
-    public class NetMonTests
+    public class NetMonTests : IDisposable
     {
         private const string Notice = "TZO-DDNS-Service-Notice";
 
@@ -25,6 +28,22 @@ namespace GallaTo.Tests
         {
             Directory.CreateDirectory(dir + "/prog");
             Process.Start(new ProcessStartInfo("ln", "-s prog \"\\MellaDor\\HP MediaSmart Server\"") { UseShellExecute = false, WorkingDirectory = dir }).WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
+
+        [Fact]
+        public void StopsCleanlyWhenTheHostCannotBeReached()
+        {
+            // A file where the host stand-in keeps its state: the host cannot be reached.
+            using (ServiceRun run = new ServiceRun(Ini("Enabled=False"), dir => { InstallFolder(dir); File.WriteAllText(dir + "/whs", ""); }))
+            {
+                run.Start("HPNetMon");
+                Assert.True(ServiceRun.Until(() => run.Log().Contains("ERROR [HPNetMon] Could not connect to the home server")));
+            }
         }
 
         [Fact]
@@ -69,6 +88,8 @@ namespace GallaTo.Tests
             RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_USE_CA, false);
             RegistryHelper.SetStringValue(KeyNames.REG_WHSTRANSPORT, "GUID", "{0E0C2B4A-1111-2222-3333-444455556666}");
             RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINGUID, "{E7BD49E3-8801-4189-AF0A-CDF13AF36CBF}");
+            // a locale whose date separator is not a slash
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             using (ServiceRun run = new ServiceRun(Ini("Enabled=False"), InstallFolder))
             {
                 run.Start("HPNetMon");
@@ -83,6 +104,7 @@ namespace GallaTo.Tests
                 RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_CERTREQ, true);
                 Assert.True(ServiceRun.Until(() => programs().Contains(" makecert ") && !requested()));
                 Assert.Contains(" certutil -delstore HPMSSKeys LOCALHOST", programs());
+                Assert.Contains(" -b " + DateTime.Today.AddDays(-365).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) + " ", programs());
 
                 // From the CA: the request file is made with certreq, and the provider's library, a
                 // licence server's, refuses the request.
@@ -91,6 +113,15 @@ namespace GallaTo.Tests
                 Assert.True(ServiceRun.Until(() => programs().Contains(" certreq.exe -new TZOCert.inf TZOCert.csr") && !requested()));
                 Assert.Contains("DEBUG [HPNetMon] Cert request failed: REFUSED", run.Log());
                 Assert.DoesNotContain("Retrieving certficate", run.Log());
+
+                // A request file that cannot be read (a folder stands in its place) is not sent. The
+                // monitor, polling twice a second, first sees the flag cleared.
+                Thread.Sleep(1000);
+                File.Delete(run.At("prog/TZOCert.csr"));
+                Directory.CreateDirectory(run.At("prog/TZOCert.csr"));
+                RegistryHelper.SetBoolValue(KeyNames.REG_HPMSS_TZO, KeyNames.REG_HPMSS_TZO_CERTREQ, true);
+                Assert.True(ServiceRun.Until(() => !requested()));
+                Assert.Equal(1, Regex.Matches(run.Log(), "Cert request failed").Count);
             }
         }
     }
