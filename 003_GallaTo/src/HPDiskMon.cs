@@ -650,9 +650,9 @@ namespace GallaTo
                 return;
             }
 
+            maintenanceHasRun = true;
             BackupHPData();
             StartTORRALIO();
-            maintenanceHasRun = true;
         }
 
         private void StartTORRALIO()
@@ -1113,23 +1113,23 @@ namespace GallaTo
                 sw.WriteLine("[HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows Home Server\\Website Manager]");
                 if (SelectedGuid.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "SelectedGuid", SelectedGuid);
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "SelectedGuid", SelectedGuid.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 }
                 if (WebsiteHeadline.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "WebsiteHeadline", WebsiteHeadline);
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "WebsiteHeadline", WebsiteHeadline.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 }
                 if (DomainGuid.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainGuid", DomainGuid);
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainGuid", DomainGuid.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 }
                 if (DomainName.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainName", DomainName);
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainName", DomainName.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 }
                 if (DomainUrl.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainUrl", DomainUrl);
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainUrl", DomainUrl.Replace("\\", "\\\\").Replace("\"", "\\\""));
                 }
                 sw.Close();
             }

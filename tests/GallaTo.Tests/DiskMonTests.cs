@@ -86,6 +86,11 @@ namespace GallaTo.Tests
                     {
                         Requests.Add(c.Request.Url.PathAndQuery);
                     }
+                    if (c.Request.Url.AbsolutePath.EndsWith("/intervalnotice"))
+                    {
+                        // the update check answers slowly, over more than one maintenance tick
+                        Thread.Sleep(8000);
+                    }
                     c.Response.Close();
                 }
                 catch (Exception)
@@ -225,14 +230,17 @@ namespace GallaTo.Tests
         [Fact]
         public void MaintenanceRunsOnceAfterTheBackupWindow()
         {
+            // af.Path + "\WHS-Settings.reg" is one file name beside the folder under Mono; a changed
+            // value is written there at once, escaped as a .reg string
+            string reg = AppFolderPath + @"\WHS-Settings.reg";
+            RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_WSHEADLINE, @"Our ""home"" C:\share");
+            Assert.True(DiskMonFixture.Until(() => File.Exists(reg) && File.ReadAllText(reg, Encoding.Unicode).Contains(@"""WebsiteHeadline""=""Our \""home\"" C:\\share""")));
             File.WriteAllText(Path.Combine(f.Whs, "backupstate"), "NoBackup");
             File.WriteAllText(Path.Combine(f.Whs, "backuptime"), ((int)DateTime.Now.TimeOfDay.TotalMinutes).ToString());
             Assert.True(DiskMonFixture.Until(() => f.Count("/intervalnotice") == 1));
-            Thread.Sleep(6000);
+            Thread.Sleep(9000);
             Assert.Equal(1, f.Count("/intervalnotice"));
             Assert.Equal(1, f.HostCalls("BackupHPData.bat"));
-            // af.Path + "\WHS-Settings.reg" is one file name beside the folder under Mono
-            Assert.Contains("WebsiteHeadline", File.ReadAllText(AppFolderPath + @"\WHS-Settings.reg", Encoding.Unicode));
         }
 
         [Fact]
