@@ -1165,6 +1165,7 @@ namespace GallaTo
             {
                 proc.WaitForExit();
             }
+            proc.Dispose();
             ini.Dispose();
             ini = null;
         }
