@@ -66,6 +66,7 @@ namespace GallaTo
         /// Called when the watcher notices a change in the AddIns dir
         /// Starts the timer unless one is already pending
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void watcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Debounces bursts: while a timer is pending, further changes are ignored and the scan
@@ -95,11 +96,15 @@ namespace GallaTo
         }
 
         /// <summary>
-        /// Runs on a timer thread, or directly from the constructor for the first scan. Clearing
-        /// m_timer first lets file or registry events during the scan schedule a fresh one.
+        /// Runs on a timer thread, or directly from the constructor for the first scan, one scan at
+        /// a time. Clearing m_timer first lets file or registry events during the scan schedule a
+        /// fresh one, which runs once this scan is done.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (m_timer != null)
+                m_timer.Dispose();
             m_timer = null;
             m_log.Debug("Timer elapsed, scanning add-ins.");
             try
@@ -137,8 +142,8 @@ namespace GallaTo
                             string.Format(Properties.Resources.AddInNotificationTitle.Replace(@"\n", "\n"), pak.Name),
                             string.Format(Properties.Resources.AddInNotificationText.Replace(@"\n", "\n"), pak.Description));
                         m_log.Debug("Add Notice: " + notice.ToString());
-                        m_notifications.Add(notice.ProductCode, notice);
                         m_whs.AddNotification(notice.ID, notice.Severity, notice.Caption, notice.Text, null, null, null);
+                        m_notifications.Add(notice.ProductCode, notice);
                         notice.Marked = true;
                     }
                     else
@@ -161,8 +166,8 @@ namespace GallaTo
                         continue;
 
                     m_log.Debug("Removing notice: " + notice.ToString());
-                    m_notifications.Remove(notice.ProductCode);
                     m_whs.RemoveNotification(notice.ID);
+                    m_notifications.Remove(notice.ProductCode);
                 }
             }
             catch (Exception ex)

@@ -176,7 +176,7 @@ namespace GallaTo
                         catch { }
                         ini.SetString("BIOSVersion", ver + " " + dt);
 
-                        string serial = m["SerialNumber"].ToString();
+                        string serial = (string)m["SerialNumber"];
                         if (serial != null)
                             serial = serial.Trim();
                         // An empty or blank serial is stored as asterisks, so a value is always
@@ -385,6 +385,9 @@ namespace GallaTo
         /// </summary>
         private void ClearNotifications()
         {
+            // None were added when the Home Server could not be reached at start.
+            if (fanNotification == null)
+                return;
             fanNotification.Remove();
             cpuNotification.Remove();
             voltageNotification.Remove();
@@ -795,17 +798,16 @@ namespace GallaTo
             string warnMsg,
             string critMsg)
         {
-            // SensorCrit maps to Warning severity, and UpdateHealthLED treats only Warning as
-            // critical.
+            // SensorCrit maps to Error severity, and UpdateHealthLED treats only Error as critical.
             if (status == SensorStatus.SensorCrit)
             {
-                notification.Severity = WHS_Notification_Severity.WHSNotification_Warning;
+                notification.Severity = WHS_Notification_Severity.WHSNotification_Error;
                 notification.Header = Resources.HealthCrit;
                 notification.Message = critMsg;
             }
             else if (status == SensorStatus.SensorWarn)
             {
-                notification.Severity = WHS_Notification_Severity.WHSNotification_Error;
+                notification.Severity = WHS_Notification_Severity.WHSNotification_Warning;
                 notification.Header = Resources.HealthWarn;
                 notification.Message = warnMsg;
             }
@@ -895,12 +897,12 @@ namespace GallaTo
 
         private void UpdateHealthLED()
         {
-            // Only Warning severity, which SetNotification assigns for SensorCrit, turns the LED
+            // Only Error severity, which SetNotification assigns for SensorCrit, turns the LED
             // critical.
-            if (fanNotification.Severity == WHS_Notification_Severity.WHSNotification_Warning ||
-                cpuNotification.Severity == WHS_Notification_Severity.WHSNotification_Warning ||
-                systemNotification.Severity == WHS_Notification_Severity.WHSNotification_Warning ||
-                voltageNotification.Severity == WHS_Notification_Severity.WHSNotification_Warning)
+            if (fanNotification.Severity == WHS_Notification_Severity.WHSNotification_Error ||
+                cpuNotification.Severity == WHS_Notification_Severity.WHSNotification_Error ||
+                systemNotification.Severity == WHS_Notification_Severity.WHSNotification_Error ||
+                voltageNotification.Severity == WHS_Notification_Severity.WHSNotification_Error)
             {
                 hwHealth.State = HealthStatus.HS_CRITICAL;
             }

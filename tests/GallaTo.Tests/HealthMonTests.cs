@@ -43,14 +43,25 @@ namespace GallaTo.Tests
                 Readings.Replace("BottomFan=1200", "BottomFan=100").Replace("V33=3.3", "V33=3.1"))))
             {
                 run.Start("HPHealthMon");
-                Assert.True(ServiceRun.Until(() => Has(run.Notice("HPMediaSmart-Fan-Speeds"), "Severity=Warning", "Header=Hardware critical")));
-                Assert.True(ServiceRun.Until(() => Has(run.Notice("HPMediaSmart-Voltages"), "Severity=Error", "Header=Hardware warning")));
+                Assert.True(ServiceRun.Until(() => Has(run.Notice("HPMediaSmart-Fan-Speeds"), "Severity=Error", "Header=Hardware critical")));
+                Assert.True(ServiceRun.Until(() => Has(run.Notice("HPMediaSmart-Voltages"), "Severity=Warning", "Header=Hardware warning")));
                 Assert.True(ServiceRun.Until(() => HardwareLight() == "Red"));
 
                 File.WriteAllText(run.At("sensors.txt"), Readings);
                 Assert.True(ServiceRun.Until(() => Has(run.Notice("HPMediaSmart-Fan-Speeds"), "Severity=Info", "Header=Hardware OK")
                     && Has(run.Notice("HPMediaSmart-Voltages"), "Severity=Info") && HardwareLight() == "Green"));
                 RegistryHelper.SetBoolValue(KeyNames.REG_VOLTAGE_WARNINGS, false);
+            }
+        }
+
+        [Fact]
+        public void ServiceThatCannotReachTheHomeServerStops()
+        {
+            // A file where the host keeps its state: the service cannot reach the Home Server.
+            using (ServiceRun run = new ServiceRun(Ini, dir => File.WriteAllText(dir + "/whs", "")))
+            {
+                run.Start("HPHealthMon");
+                Assert.True(ServiceRun.Until(() => run.Log().Contains("Could not connect to the home server")));
             }
         }
 
@@ -131,6 +142,7 @@ namespace GallaTo.Tests
         public void AddInNotInstalledHasANoticeUntilItIsInstalled()
         {
             const string Code = "{6A0C4B1E-0D5F-4C39-9E51-2B7C3F1A9D10}";
+            const string Added = @"SOFTWARE\Microsoft\Windows Home Server\RegisteredAdditions\" + Code;
             Registry.LocalMachine.DeleteSubKeyTree(KeyNames.REG_UNINSTALL + @"\" + Code, false);
             using (ServiceRun run = new ServiceRun(Ini, dir =>
             {
@@ -142,16 +154,33 @@ namespace GallaTo.Tests
                     "<Directory Id=\"TARGETDIR\" Name=\"SourceDir\"/><Feature Id=\"F\" Level=\"1\"/></Product></Wix>");
                 Process wixl = Process.Start(new ProcessStartInfo("wixl", "-o \"" + addIns + "/addin.msi\" addin.wxs") { UseShellExecute = false, WorkingDirectory = dir });
                 wixl.WaitForExit();
+                // The host fails to post the notice at first: a folder stands where it goes.
+                Directory.CreateDirectory(dir + "/whs/notifications/HPAddInMonitor-" + new Guid(Code));
             }))
             {
                 run.Start("HPHealthMon");
                 string id = "HPAddInMonitor-" + new Guid(Code);
+                string notice = run.At("whs/notifications/" + id);
+                Assert.True(ServiceRun.Until(() => run.Log().Contains("Failed add-in check")));
+                Directory.Delete(notice);
                 Assert.True(ServiceRun.Until(() => Has(run.Notice(id), "Severity=Warning", "Test Add-in", "Adds a test page")));
 
                 // Installed: its product code is listed, and the host records the addition.
                 Registry.LocalMachine.CreateSubKey(KeyNames.REG_UNINSTALL + @"\" + Code).Close();
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows Home Server\RegisteredAdditions\" + Code).Close();
+                Registry.LocalMachine.CreateSubKey(Added).Close();
                 Assert.True(ServiceRun.Until(() => run.Notice(id) == null));
+
+                // Removed and installed again; the host fails to withdraw the notice at first, so
+                // the monitor tries again.
+                Registry.LocalMachine.DeleteSubKeyTree(KeyNames.REG_UNINSTALL + @"\" + Code);
+                Registry.LocalMachine.DeleteSubKeyTree(Added);
+                Assert.True(ServiceRun.Until(() => run.Notice(id) != null));
+                File.Delete(notice);
+                Directory.CreateDirectory(notice);
+                Registry.LocalMachine.CreateSubKey(KeyNames.REG_UNINSTALL + @"\" + Code).Close();
+                Registry.LocalMachine.CreateSubKey(Added).Close();
+                Assert.True(ServiceRun.Until(() => run.Log().Split(new[] { "Removing notice: ID: " + id }, StringSplitOptions.None).Length > 3));
+                Directory.Delete(notice);
             }
         }
     }
