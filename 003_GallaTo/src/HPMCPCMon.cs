@@ -86,7 +86,7 @@ namespace GallaTo
          {
             log.Error(GallaTo.Properties.Resources.msgWHSInitFailed, whse);
             // When WHS initialisation fails, OnStart returns without creating the thread or the
-            // event. OnStop then dereferences both of these null fields.
+            // event, so OnStop has nothing to stop.
             return;
          }
 
@@ -99,6 +99,9 @@ namespace GallaTo
 
       protected override void OnStop()
       {
+         if (m_thread == null)
+            return;
+
          // Signal the worker thread to stop.
          m_shutdownEvent.Set();
 
@@ -216,7 +219,9 @@ namespace GallaTo
 
       public void RenamedHandler(object sender, RenamedEventArgs e)
       {
-         this.RequestHandler(e.Name, e.FullPath);
+         // A request renamed to its answer is reported too, as its old name matched the filter.
+         if (e.Name.EndsWith(FILE_REQUEST_EXT, StringComparison.OrdinalIgnoreCase))
+            this.RequestHandler(e.Name, e.FullPath);
       }
       public void ChangedHandler(object sender, FileSystemEventArgs e)
       {

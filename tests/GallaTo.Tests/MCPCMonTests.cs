@@ -48,5 +48,16 @@ namespace GallaTo.Tests
                 Assert.False(File.Exists(run.At(Control + @"\MCPC.enabled")));
             }
         }
+
+        [Fact]
+        public void ServiceThatCannotReachTheHomeServerStops()
+        {
+            // A file where the host keeps its state: the service cannot reach the Home Server.
+            using (ServiceRun run = new ServiceRun("[MCPC]\nEnabled=True\n", dir => File.WriteAllText(dir + "/whs", "")))
+            {
+                run.Start("HPMCPCMon");
+                Assert.Contains("Could not connect to the home server", run.Log());
+            }
+        }
     }
 }
