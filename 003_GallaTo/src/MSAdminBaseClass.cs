@@ -86,8 +86,8 @@ namespace GallaTo
                try
                {
                   // The first call has no buffer, so it is expected to fail with "buffer too
-                  // small" and report the needed length. Any other COM error is swallowed, the
-                  // buffer stays unset and the method returns null.
+                  // small" and report the needed length. Any other COM error is passed on to the
+                  // caller.
                   adminBaseInterface.GetData(IIS_MASTER, metabaseDataPath, ref metabaseData, out requiredDataLen);
                }
                catch (COMException icerr)
@@ -108,6 +108,8 @@ namespace GallaTo
                      // Make actual request for data
                      adminBaseInterface.GetData(IIS_MASTER, metabaseDataPath, ref metabaseData, out requiredDataLen);
                   }
+                  else
+                     throw;
                }
 
                // Convert raw data from metabase into objects/structure familer to .net
