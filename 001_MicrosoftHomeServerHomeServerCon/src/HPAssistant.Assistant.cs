@@ -179,6 +179,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
                 Rectangle rec = pe.ClipRectangle;
                 pe.Graphics.DrawRectangle(p, rec);                
+                p.Dispose();
+                brush.Dispose();
             }
             else if (mouseOver == (Control)sender)
             {
@@ -188,6 +190,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
                 Rectangle rec = pe.ClipRectangle;
                 pe.Graphics.DrawRectangle(p, rec);
+                p.Dispose();
+                brush.Dispose();
             }
             else
             {
@@ -196,6 +200,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
                 Rectangle rec = pe.ClipRectangle;
                 pe.Graphics.DrawRectangle(p, rec);
+                p.Dispose();
+                brush.Dispose();
             }
         }
 

@@ -132,6 +132,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
             {
                 components.Dispose();
             }
+            if (disposing && HPAssistant.AddIns.Diagnostic != null)
+                HPAssistant.AddIns.Diagnostic.OnChanged -= new HPAssistant.Diagnostics.AddIns.AddInsChangedHandler(Diagnostic_OnChanged);
             base.Dispose(disposing);
         }
 

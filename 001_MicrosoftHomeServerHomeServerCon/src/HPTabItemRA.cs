@@ -97,6 +97,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 				{
 					components.Dispose();
 				}
+				if(nameMon != null)
+					nameMon.Stop();
 			}
 			base.Dispose( disposing );
 		}

@@ -131,6 +131,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 				// Only file name changes are watched, so create and delete of the notify file are
 				// the events that matter.
 				updateNotify_watcher.NotifyFilter	= NotifyFilters.FileName;
+				updateNotify_watcher.SynchronizingObject	= this;
 				updateNotify_watcher.Created		+= new FileSystemEventHandler(UpdateNotifyChanged);
 				updateNotify_watcher.Deleted		+= new FileSystemEventHandler(UpdateNotifyChanged);
 				updateNotify_watcher.EnableRaisingEvents = true;
@@ -270,6 +271,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 				{
 					components.Dispose();
 				}
+				if(updateNotify_watcher != null)
+					updateNotify_watcher.Dispose();
 			}
 			base.Dispose( disposing );
 		}

@@ -69,8 +69,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 			}
             else
 	        {
-                HPWebshare.WebshareEmailWizard newEmail = new HPWebshare.WebshareEmailWizard();
-                newEmail.ShowDialog();
+                using (HPWebshare.WebshareEmailWizard newEmail = new HPWebshare.WebshareEmailWizard())
+                    newEmail.ShowDialog();
 	        }
 		}
 

@@ -375,6 +375,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
             {
                 components.Dispose();
             }
+            if (disposing && regMon != null)
+                regMon.Stop();
             base.Dispose(disposing);
         }
 

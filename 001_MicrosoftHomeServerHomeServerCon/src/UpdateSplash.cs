@@ -64,8 +64,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
         private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            MediaSmartUpdate.Privacy p = new MediaSmartUpdate.Privacy();
-            p.ShowDialog();
+            using (MediaSmartUpdate.Privacy p = new MediaSmartUpdate.Privacy())
+                p.ShowDialog();
             // Returns focus to the button after the privacy dialog closes.
             hpButton1.Focus();
         }

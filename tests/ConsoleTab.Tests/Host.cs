@@ -44,17 +44,8 @@ namespace ConsoleTab.Tests
         /// <summary>Fresh state; each "section:key=value" is then written into the ini.</summary>
         public static void Reset(params string[] ini)
         {
-            // The light tile's device poller outlives the tile: it is let go of before the window goes.
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-            {
-                foreach (Control led in f.Controls.Find("HPTabItemLED", true))
-                {
-                    object brightness = led.GetType().GetField("brightness", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(led);
-                    if (brightness != null)
-                        ((HPMediaSmartServer.LEDBrightness)brightness).Changed = null;
-                }
-                f.Dispose();
-            }
+                Close(f);
             Wipe(@"Software\MellaDor");
             Wipe(@"SOFTWARE\Microsoft");
             RegistryHelper.SetIntValue(KeyNames.REG_HTTP_PORT, Port);
@@ -68,6 +59,21 @@ namespace ConsoleTab.Tests
                 SetIni(s);
             lock (Printed)
                 Printed.GetStringBuilder().Clear();
+        }
+
+        /// <summary>
+        /// Disposes the window. The light tile's device poller outlives the tile: it is let go of
+        /// before the window goes.
+        /// </summary>
+        public static void Close(Form f)
+        {
+            foreach (Control led in f.Controls.Find("HPTabItemLED", true))
+            {
+                object brightness = led.GetType().GetField("brightness", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(led);
+                if (brightness != null)
+                    ((HPMediaSmartServer.LEDBrightness)brightness).Changed = null;
+            }
+            f.Dispose();
         }
 
         /// <summary>What the host printed of the tab's requests since Reset, one per line.</summary>
@@ -214,6 +220,18 @@ namespace ConsoleTab.Tests
                 f.BeginInvoke(new MethodInvoker(() => act(f)));
                 return true;
             };
+        }
+
+        /// <summary>The file system watches this process holds (the runtime's watchers use inotify).</summary>
+        public static int Watches()
+        {
+            int n = 0;
+            foreach (string fd in Directory.GetFiles("/proc/self/fdinfo"))
+            {
+                try { n += File.ReadAllLines(fd).Count(l => l.StartsWith("inotify wd:")); }
+                catch (Exception) { }
+            }
+            return n;
         }
 
         public static int Requests(string part)

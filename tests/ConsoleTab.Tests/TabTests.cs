@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using HPConfiguration;
 using MediaSmartUpdate;
@@ -91,11 +92,25 @@ namespace ConsoleTab.Tests
                     Assert.Equal(asked + i, Requests("updatefile?downloaded=true"));
                 }
                 File.Delete(update);
+                // The notify file leaving the watched folder turns Install off, on the tab's thread.
+                string watched = Path.Combine(@"data\.updates\", ".notify");
+                File.WriteAllText(watched, "");
+                Pump(500);
+                int ui = Thread.CurrentThread.ManagedThreadId, seen = 0;
+                install.EnabledChanged += delegate { seen = Thread.CurrentThread.ManagedThreadId; };
+                File.Delete(watched);
+                Assert.True(WaitFor(() => !install.Enabled));
+                Assert.Equal(ui, seen);
 
                 LinkLabel revoke = Find<LinkLabel>(su, "linkLabelRevoke");
                 Assert.True(revoke.Enabled);
                 Click(revoke);
                 Assert.False(revoke.Enabled);
+
+                // A closed tab lets go of its watcher.
+                int watches = Watches();
+                Close(f);
+                Assert.True(WaitFor(() => Watches() < watches));
             }
         }
 
@@ -143,6 +158,12 @@ namespace ConsoleTab.Tests
             Assert.Equal("Modify", Find<LinkLabel>(ra, "linkConfigure").Text);
             Click(Find<LinkLabel>(ra, "linkConfigure"));
             Assert.Equal("OpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}", Asked());
+
+            // A closed tab's monitor stops: later changes leave the address as it was.
+            Close(f);
+            RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL, "https://other.example.org");
+            Pump(1500);
+            Assert.Equal("https://home.example.org", address.Text);
         }
 
         [Fact]
@@ -179,13 +200,16 @@ namespace ConsoleTab.Tests
             {
                 Form f = Open(false);
                 HPTabItemWS ws = Tile<HPTabItemWS>(f);
+                Form wizard = null;
                 Drive(() => Click(Find<LinkLabel>(ws, "configureWebshare")), On("WebshareEmailWizard", w =>
                 {
+                    wizard = w;
                     Find<ComboBox>(w, "typeBox").SelectedItem = "smtp";
                     Find<TextBox>(w, "hostBox").Text = "mail.example.org";
                     Find<Button>(w, "okButton").PerformClick();
                 }));
                 Assert.True(WaitFor(() => ws.lblWebshareTitle.Text == "Configured"));
+                Assert.True(wizard.IsDisposed);
                 Assert.Equal("Modify web share", Find<LinkLabel>(ws, "configureWebshare").Text);
                 IniFile ini = new IniFile();
                 ini.WorkingSection = "email";
@@ -222,6 +246,14 @@ namespace ConsoleTab.Tests
                 Assert.True(WaitFor(() => Find<Label>(ai, "statusNew").Text == "2 add-ins ready to install"));
                 Click(Find<LinkLabel>(ai, "addinsLink"));
                 Assert.Equal("OpenSettings {f9979845-1b26-445b-955c-bc8d6b2280fa}", Asked());
+
+                // A closed tab's tile no longer hears the folder; an open one does.
+                Label ready = Find<Label>(ai, "statusNew");
+                Close(f);
+                Form g = Open();
+                Msi(Path.Combine(AddInsDir, "four.msi"), "{B0000000-0000-0000-0000-000000000004}");
+                Assert.True(WaitFor(() => Find<Label>(Tile<HPTabItemAI>(g), "statusNew").Text == "3 add-ins ready to install"));
+                Assert.Equal("2 add-ins ready to install", ready.Text);
             }
             finally
             {
@@ -293,6 +325,13 @@ namespace ConsoleTab.Tests
             Assert.False(complete());
             SetIni("email:type=smtp");
             Assert.True(WaitFor(complete));
+
+            // A closed tab's monitor stops: its button gets no new image.
+            Close(f);
+            Image left = button.Image;
+            RegistryHelper.SetBoolValue(A, KeyNames.REG_ADDINS, false);
+            Pump(1500);
+            Assert.Same(left, button.Image);
         }
 
         [Fact]
@@ -301,8 +340,10 @@ namespace ConsoleTab.Tests
             Reset();
             Registry.LocalMachine.OpenSubKey(KeyNames.REG_HPMSS, true).DeleteValue(KeyNames.REG_OOBE);
             int checks = Requests("catalog?force=true");
-            Form f = null;
+            Form f = null, privacy = null;
             Drive(() => f = Open(),
+                On("UpdateSplash", s => Click(Find<LinkLabel>(s, "linkLabel1"))),
+                On("Privacy", p => { privacy = p; p.Close(); }),
                 On("UpdateSplash", s => Find<Button>(s, "hpButton1").PerformClick()),
                 CancelWizard(2),
                 On("AssistantSplash", s => Find<Button>(s, "hpButton1").PerformClick()));
@@ -310,6 +351,7 @@ namespace ConsoleTab.Tests
                 Assert.Equal(checks + 1, Requests("catalog?force=true"));
                 Assert.Equal(2, RegistryHelper.GetIntValue(KeyNames.REG_OOBE, -1));
                 Assert.True(Application.OpenForms.OfType<Assistant>().Any(x => x.Visible));
+                Assert.True(privacy.IsDisposed);
             }
         }
     }
