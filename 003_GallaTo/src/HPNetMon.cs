@@ -371,8 +371,9 @@ namespace GallaTo
             }
             finally
             {
-                // If we requested a cert, clear the request flag
-                if ( clear)
+                // If we requested a cert, clear the request flag, unless the service stopped while
+                // waiting for it: then the request is made again at the next start
+                if ( clear && !m_shutdownEvent.WaitOne( 0, false))
                 {
                     log.Debug("Clear cert request registry entry.");
                     HPTZOLib.TzoLib.ClearCertRequest();
