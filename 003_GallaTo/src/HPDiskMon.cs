@@ -1113,26 +1113,34 @@ namespace GallaTo
                 sw.WriteLine("[HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows Home Server\\Website Manager]");
                 if (SelectedGuid.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "SelectedGuid", SelectedGuid.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "SelectedGuid", RegString(SelectedGuid));
                 }
                 if (WebsiteHeadline.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "WebsiteHeadline", WebsiteHeadline.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "WebsiteHeadline", RegString(WebsiteHeadline));
                 }
                 if (DomainGuid.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainGuid", DomainGuid.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainGuid", RegString(DomainGuid));
                 }
                 if (DomainName.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainName", DomainName.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainName", RegString(DomainName));
                 }
                 if (DomainUrl.Length > 0)
                 {
-                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainUrl", DomainUrl.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    sw.WriteLine("\"{0}\"=\"{1}\"", "DomainUrl", RegString(DomainUrl));
                 }
                 sw.Close();
             }
+        }
+
+        /// <summary>
+        /// A value as a .reg string: backslashes and quotes escaped.
+        /// </summary>
+        private static string RegString(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private void RecoverHPData()
