@@ -125,7 +125,7 @@ namespace HPConfiguration
         /// <summary>
         /// Deletes a value; an absent key or value is no error.
         /// </summary>
-        public static void DelteteValue(string key, string name) {
+        public static void DeleteValue(string key, string name) {
             lock (registryLock) {
                 using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(key, true)) {
                     if (rk != null) {

@@ -923,7 +923,7 @@ namespace GallaTo
             string appFolderKey = @"SOFTWARE\Microsoft\Windows Home Server\Storage Manager\Folders\" + appFolderGuidString;
 
             RegistryHelper.SetIntValue(appFolderKey, "Reliable", 1);
-            RegistryHelper.DelteteValue(appFolderKey, "Migrate");
+            RegistryHelper.DeleteValue(appFolderKey, "Migrate");
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace GallaTo.Tests
             http.Start();
             new Thread(Serve) { IsBackground = true }.Start();
             RegistryHelper.SetIntValue(KeyNames.REG_HTTP_PORT, port);
-            RegistryHelper.DelteteValue(KeyNames.REG_HPMSS, KeyNames.REG_WHSOOBE);
+            RegistryHelper.DeleteValue(KeyNames.REG_HPMSS, KeyNames.REG_WHSOOBE);
             RegistryHelper.SetIntValue(KeyNames.REG_WHSINSTALL, KeyNames.REG_OOBE, 1);
             RegistryHelper.SetStringValue(KeyNames.REG_HPMSS_HEALTH, KeyNames.REG_HEALTH, "Off");
 

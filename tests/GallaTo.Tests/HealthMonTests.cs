@@ -89,7 +89,7 @@ namespace GallaTo.Tests
         [Fact]
         public void StartUpWritesVersionLanguageAndDomainUrl()
         {
-            RegistryHelper.DelteteValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL);
+            RegistryHelper.DeleteValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL);
             using (ServiceRun run = new ServiceRun(Ini))
             {
                 run.Start("HPHealthMon");

@@ -26,7 +26,7 @@ namespace HPConfiguration.Tests
             Assert.Equal(1, RegistryHelper.GetIntValue(KeyNames.REG_HPMSS_QOS, KeyNames.REG_STREAMINGACTIVE, 0));
             Assert.True(RegistryHelper.KeyExists(KeyNames.REG_HPMSS_QOS));
 
-            RegistryHelper.DelteteValue(KeyNames.REG_HPMSS, "LatestRevision");
+            RegistryHelper.DeleteValue(KeyNames.REG_HPMSS, "LatestRevision");
             Assert.Equal("none", RegistryHelper.GetStringValue("LatestRevision", "none"));
             Assert.False(RegistryHelper.GetBoolValue(KeyNames.REG_HPMSS + @"\Absent", "Show", false));
         }

@@ -228,7 +228,7 @@ namespace MediaSmartUpdate.Tests
         public void ScheduleSettings_PolicyCopiedOnce_WrittenAndReadBack_DefaultsWhenServiceDown()
         {
             string au = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update";
-            RegistryHelper.DelteteValue(KeyNames.REG_HPMSS, KeyNames.REG_HPUPDATEMSCHECKED);
+            RegistryHelper.DeleteValue(KeyNames.REG_HPMSS, KeyNames.REG_HPUPDATEMSCHECKED);
             RegistryHelper.SetIntValue(au, "NoAutoUpdate", 0);
             RegistryHelper.SetIntValue(au, "AUOptions", 3);
             RegistryHelper.SetIntValue(au, "ScheduledInstallDay", 2);
