@@ -635,7 +635,7 @@ namespace HPConfiguration
                 // The name has no Global\ prefix, so the mutex is shared by processes in the same
                 // session only.
                 mutex.WaitOne();
-                string section = KeyNames.REG_HPUPDATE;
+                string section = Sections.TORRALIO;
                 try {
                     WritePrivateProfileString(section, "Language",
                             CultureInfo.InstalledUICulture.TwoLetterISOLanguageName,
