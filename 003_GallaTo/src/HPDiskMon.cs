@@ -77,7 +77,7 @@ namespace GallaTo
         #region windows home server health
         private Hashtable notifications;
         HealthLED whsHealth;
-        RegistryMonitor whsShowHealtRegMon;
+        RegistryMonitor whsShowHealthRegMon;
         bool showWHSHealth = false;
         #endregion windows home server health
 
@@ -344,11 +344,11 @@ namespace GallaTo
                 notifications = new Hashtable();
             }
             showWHSHealth = RegistryHelper.GetBoolValue("ShowWHSHealth", false);
-            whsShowHealtRegMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS,
-                new EventHandler(whsShowHealtRegMon_RegChanged));
+            whsShowHealthRegMon = RegistryHelper.MonitorKey(KeyNames.REG_HPMSS,
+                new EventHandler(whsShowHealthRegMon_RegChanged));
         }
 
-        void whsShowHealtRegMon_RegChanged(object sender, EventArgs e)
+        void whsShowHealthRegMon_RegChanged(object sender, EventArgs e)
         {
             showWHSHealth = RegistryHelper.GetBoolValue("ShowWHSHealth", false);
             log.Debug("whsShowHealthRegmon: show=" + showWHSHealth);

@@ -150,7 +150,7 @@ namespace GallaTo.Tests
             ((System.Timers.Timer)Field("maintTimer")).Stop();
             object whs = Field("whs");
             ((Timer)whs.GetType().GetField("pollTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(whs)).Dispose();
-            ((RegistryMonitor)Field("whsShowHealtRegMon")).Stop();
+            ((RegistryMonitor)Field("whsShowHealthRegMon")).Stop();
             ((RegistryMonitor)Field("connectivityMon")).Stop();
             ConfigChangeSource.RemoveConfigChangeListener((IConfigChangeListener)service);
             http.Close();
