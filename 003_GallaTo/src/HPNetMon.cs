@@ -706,7 +706,7 @@ namespace GallaTo
                         retryCount--;
                         try
                         {
-                            log.Info(String.Format(GallaTo.Properties.Resources.msgInstalSSLCert, serverName));
+                            log.Info(String.Format(GallaTo.Properties.Resources.msgInstallSSLCert, serverName));
                             HPMakeCert.SetSSLCertificate(systemKey, serverName);
                             success = true;
                         }

@@ -384,9 +384,9 @@ namespace GallaTo.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Installing the SSL certificate for {0}.
         /// </summary>
-        internal static string msgInstalSSLCert {
+        internal static string msgInstallSSLCert {
             get {
-                return ResourceManager.GetString("msgInstalSSLCert", resourceCulture);
+                return ResourceManager.GetString("msgInstallSSLCert", resourceCulture);
             }
         }
         
