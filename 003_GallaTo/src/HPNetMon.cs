@@ -434,7 +434,7 @@ namespace GallaTo
         {
             MSAdminBaseClass mb = new MSAdminBaseClass();
             byte[] thumb = GetSavedThumbprint();
-            byte[] thumbIIS = (byte[])mb.GetMetabaseData(5506, "/W3SVC/1");
+            byte[] thumbIIS = (byte[])mb.GetMetabaseData(HPMakeCert.SslCertHashId, "/W3SVC/1");
             return ArraysEqual(thumb, thumbIIS);
         }
 
