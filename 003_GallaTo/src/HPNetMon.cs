@@ -522,7 +522,7 @@ namespace GallaTo
         /// </summary>
         private string GenerateCSR( string domainName)
         {
-            string csrPath = "";
+            string csr = "";
 
             try
             {
@@ -577,7 +577,7 @@ namespace GallaTo
 
                 // Load the file
                 StreamReader certReqFile = new StreamReader(this.CSRFileName);
-                csrPath = certReqFile.ReadToEnd();
+                csr = certReqFile.ReadToEnd();
                 certReqFile.Close();
             }
             catch (Exception ex)
@@ -585,7 +585,7 @@ namespace GallaTo
                 log.Error(ex.Message, ex);
             }
 
-            return csrPath;
+            return csr;
         }
 
         /// <summary>
@@ -661,10 +661,10 @@ namespace GallaTo
                     // new Guid() is all zeros, so every run uses the same key container name.
                     Guid gKeyContainer = new Guid();
                     DateTime today = DateTime.Today;
-                    System.TimeSpan tnow = new TimeSpan(365, 0, 0, 0);
+                    System.TimeSpan oneYear = new TimeSpan(365, 0, 0, 0);
                     // Validity start is backdated 365 days; for example on 2 of a month it becomes
                     // the same day a year earlier.
-                    today = today - tnow;
+                    today = today - oneYear;
 
                     // Backs up the current LOCALHOST certificate before deleting it, so a failed
                     // install can be rolled back from saveFile.
@@ -675,7 +675,7 @@ namespace GallaTo
                     // certutil -store -f HPMSSKeys LOCALHOST "c:\Program Files\MellaDor\HP MediaSmart Server\HPServerCert.bak"
                     // certutil -delstore HPMSSKeys LOCALHOST
 
-                    string madeCert =
+                    string makecertArgs =
                                 "-in " + issuer +
                                 " -ir localmachine -is WHSKeys " +
                                 " -n " + certSubject +
@@ -691,11 +691,11 @@ namespace GallaTo
                                 " -sy 12 -nscp -pe";
 
                     log.Info(String.Format(GallaTo.Properties.Resources.msgCreateNewCert, serverName));
-                    HPDiskMon.RunCommand("makecert", madeCert + " \"" + serverCert + "\"", true);
+                    HPDiskMon.RunCommand("makecert", makecertArgs + " \"" + serverCert + "\"", true);
 
                     if (!File.Exists(serverCert))
                     {
-                        throw new System.Exception("makecert " + madeCert + " \"" + serverCert + "\"");
+                        throw new System.Exception("makecert " + makecertArgs + " \"" + serverCert + "\"");
                     }
 
                     // Up to 5 binding attempts, 500 ms apart.
