@@ -64,12 +64,12 @@ namespace GallaTo
                                                     StringBuilder szReturnBuffer);
 
 
+        private HpAppLog log = new HpAppLog("HPNetMon");
+
         /// <summary>
         /// Relative file names: they resolve against Environment.CurrentDirectory, which
         /// ServiceMain sets to the install folder before any certificate work.
         /// </summary>
-        private HpAppLog log = new HpAppLog("HPNetMon");
-
         private string CSRFileName = "TZOCert.csr";
         private string INFFileName = "TZOCert.inf";
         private string PEMFileName = "TZOCert.pem";
