@@ -249,7 +249,7 @@ namespace GallaTo
                 {
                     // Holds the validated size as a decimal string. The native call takes the size
                     // as text.
-                    string file = "";
+                    string size = "";
                     string orgFilePathName = files[i].FullName;
 
                     // A failure on one request is logged, and the loop moves on to the next file.
@@ -294,7 +294,7 @@ namespace GallaTo
                             // Round-tripping through Int64 normalizes the text, for example "0042"
                             // becomes "42". Only overflow is handled here; other parse errors fall
                             // to the outer catch.
-                            file = Convert.ToString(Convert.ToInt64(entries[1]));
+                            size = Convert.ToString(Convert.ToInt64(entries[1]));
                         }
                         catch (OverflowException x)
                         {
@@ -314,10 +314,10 @@ namespace GallaTo
                             log.Error("Invalid create file request - " + line);
                             continue;
                         }
-                        log.Debug("Creating " + fFileName + " of size " + file);
+                        log.Debug("Creating " + fFileName + " of size " + size);
 
                         // 0 for success
-                        if (CreateBigFile(fFileName, file) == 0)
+                        if (CreateBigFile(fFileName, size) == 0)
                         {
                             File.Move(workFilePathName, okFilePathName);
                         }
@@ -328,7 +328,7 @@ namespace GallaTo
                             // import. It must be read right after the call, before other interop
                             // can overwrite it.
                             string err = new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                            log.Error("Create file " + fFileName + " of size " + file + " failed with error " + err);
+                            log.Error("Create file " + fFileName + " of size " + size + " failed with error " + err);
                             errLog.WriteLine(err);
                             errLog.Close();
                             errLog.Dispose();
