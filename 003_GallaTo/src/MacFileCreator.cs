@@ -175,7 +175,7 @@ namespace GallaTo
                     // Only *.req names are watched. The .wrk, .ok and .err files this class writes
                     // do not match, so its own output does not retrigger it.
                     m_watcher = new FileSystemWatcher(MacBackupShare, "*.req");
-                    m_watcher.Changed += new FileSystemEventHandler(m_watcher_Created);
+                    m_watcher.Changed += new FileSystemEventHandler(m_watcher_Changed);
                     m_watcher.Renamed += new RenamedEventHandler(m_watcher_Renamed);
                     // LastWrite catches a request whose content lands after the file is created.
                     // FileName catches renames into the .req name.
@@ -206,7 +206,7 @@ namespace GallaTo
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void m_watcher_Created(object sender, FileSystemEventArgs e)
+        private void m_watcher_Changed(object sender, FileSystemEventArgs e)
         {
             log.Debug(e.FullPath + " " + e.ChangeType);
             ScheduleCreationRun();
