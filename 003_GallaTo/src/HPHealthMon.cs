@@ -275,7 +275,7 @@ namespace GallaTo
 
         protected void ServiceMain()
         {
-            bool shouldRun = false;
+            bool shouldStop = false;
             try
             {
                 ini = new IniFile();
@@ -311,10 +311,10 @@ namespace GallaTo
                     try
                     {
                         // Wait for the delay for the stop signal
-                        shouldRun = m_shutdownEvent.WaitOne(m_delay, true);
+                        shouldStop = m_shutdownEvent.WaitOne(m_delay, true);
 
                         // if signaled to shutdown, break. otherwise, keep polling
-                        if (shouldRun)
+                        if (shouldStop)
                         {
                             break;
                         }
