@@ -109,10 +109,10 @@ namespace GallaTo
             m_log.Debug("Timer elapsed, scanning add-ins.");
             try
             {
-                MsiPackage[] pakz;
+                MsiPackage[] packages;
                 try
                 {
-                    pakz = MsiPackage.GetAddIns();
+                    packages = MsiPackage.GetAddIns();
                 }
                 catch (Exception ex)
                 {
@@ -121,12 +121,12 @@ namespace GallaTo
                     return;
                 }
 
-                m_log.Debug(string.Format("{0} Add-Ins Found", pakz.Length));
+                m_log.Debug(string.Format("{0} Add-Ins Found", packages.Length));
                 // Mark-and-sweep: every notice starts unmarked, each still-uninstalled package
                 // re-marks its own, and the loop below withdraws whatever stays unmarked.
                 UnmarkNotifications();
 
-                foreach (MsiPackage pak in pakz)
+                foreach (MsiPackage pak in packages)
                 {
                     if (pak.IsInstalled)
                         continue;
@@ -179,8 +179,8 @@ namespace GallaTo
 
         private void UnmarkNotifications()
         {
-            foreach (AddInNotification pak in m_notifications.Values)
-                pak.Marked = false;
+            foreach (AddInNotification notice in m_notifications.Values)
+                notice.Marked = false;
         }
 
         /// <summary>
