@@ -325,35 +325,35 @@ namespace GallaTo
       // Touch control files to communicate memeber var enabled
       public void WriteControlFiles()
       {
-         string c1, c2;
+         string currentFile, staleFile;
          if (enabled)
          {
-            c1 = GallaTo.Properties.Resources.ControlDir + "\\MCPC.enabled";
-            c2 = GallaTo.Properties.Resources.ControlDir + "\\MCPC.disabled";
+            currentFile = GallaTo.Properties.Resources.ControlDir + "\\MCPC.enabled";
+            staleFile = GallaTo.Properties.Resources.ControlDir + "\\MCPC.disabled";
          }
          else
          {
-            c1 = GallaTo.Properties.Resources.ControlDir + "\\MCPC.disabled";
-            c2 = GallaTo.Properties.Resources.ControlDir + "\\MCPC.enabled";
+            currentFile = GallaTo.Properties.Resources.ControlDir + "\\MCPC.disabled";
+            staleFile = GallaTo.Properties.Resources.ControlDir + "\\MCPC.enabled";
          }
          try
          {
-            if (!File.Exists(c1))
-               File.Create(c1).Close();
+            if (!File.Exists(currentFile))
+               File.Create(currentFile).Close();
          }
          catch (Exception ex)
          {
-            log.Error("Cannot create control file " + c1 + ": " + ex.Message);
+            log.Error("Cannot create control file " + currentFile + ": " + ex.Message);
          }
 
          try
          {
-            if (File.Exists(c2))
-               File.Delete(c2);
+            if (File.Exists(staleFile))
+               File.Delete(staleFile);
          }
          catch (Exception ex)
          {
-            log.Error("Cannot delete control file " + c2 + ": " + ex.Message);
+            log.Error("Cannot delete control file " + staleFile + ": " + ex.Message);
          }
 
       }
