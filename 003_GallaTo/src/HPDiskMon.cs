@@ -620,7 +620,7 @@ namespace GallaTo
                 lastWHSStopTime = whs.GetBackupEstimatedCompletionTime();
 
                 hpMaintWindowStart = DateTime.Today +
-                    TimeSpan.FromMinutes((double)lastWHSStopTime);
+                    TimeSpan.FromMinutes(lastWHSStopTime);
                 hpMaintWindowEnd = hpMaintWindowStart + hpMaintWindowSize;
 
                 if (DateTime.Now > hpMaintWindowEnd)

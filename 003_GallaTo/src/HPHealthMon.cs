@@ -96,7 +96,7 @@ namespace GallaTo
             ini.WorkingSection = "env";
             ini.Load();
             // ini is created in ServiceMain, so this must run after that point.
-            string folder = (string)ini.GetString("HP_DATA_DIR", @"D:\IXVEVO");
+            string folder = ini.GetString("HP_DATA_DIR", @"D:\IXVEVO");
             folder += @"\.updates\";
             if (!Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
@@ -159,11 +159,11 @@ namespace GallaTo
                     foreach (ManagementObject m in queryCollection)
                     {
                         // Display the remote computer information
-                        string ver = (string)m["SMBIOSBIOSVersion"].ToString();
-                        string dt = (string)m["ReleaseDate"].ToString();
-                        string month = (String)dt.Substring(4, 2);
-                        string day = (String)dt.Substring(6, 2);
-                        string year = (String)dt.Substring(0, 4);
+                        string ver = m["SMBIOSBIOSVersion"].ToString();
+                        string dt = m["ReleaseDate"].ToString();
+                        string month = dt.Substring(4, 2);
+                        string day = dt.Substring(6, 2);
+                        string year = dt.Substring(0, 4);
                         // For example "04/15/2008", which en-US parsing reads as month/day/year.
                         dt = month + "/" + day + "/" + year;
                         try
@@ -707,7 +707,7 @@ namespace GallaTo
                                 double delta = (double)(sentDelta + recDelta);
                                 // For example 6,250,000 B/s on 125,000,000 B/s gives 5%, which
                                 // meets the default threshold.
-                                double utilization = ((double)delta / bw) * 100;
+                                double utilization = (delta / bw) * 100;
 
                                 // set network active flag
                                 IsNetworkActive = (utilization >= networkThreshold);

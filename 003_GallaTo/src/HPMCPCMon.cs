@@ -190,7 +190,7 @@ namespace GallaTo
          // look at 1st volume for testing
          if (volumes.Length > 0)
          {
-            IVolumeInfo volume = (IVolumeInfo)volumes[0];
+            IVolumeInfo volume = volumes[0];
             // Returns true without any check when there are no volumes or the first volume reports
             // size zero.
             if (volume.Size > 0)

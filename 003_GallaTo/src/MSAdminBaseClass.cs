@@ -119,9 +119,9 @@ namespace GallaTo
                {
                         byte[] binaryData = new byte[metabaseData.dwMDDataLen];
 
-                        Marshal.Copy(metabaseData.pbMDData, binaryData, 0, (int)(binaryData.Length));
+                        Marshal.Copy(metabaseData.pbMDData, binaryData, 0, binaryData.Length);
 
-                        returnValue = (byte[])binaryData;
+                        returnValue = binaryData;
                   }
                   break;
 
@@ -318,7 +318,7 @@ namespace GallaTo
                            metabaseData.dwMDDataLen = (uint)Marshal.SizeOf(typeof(uint));
                            metabaseData.pbMDData = Marshal.AllocCoTaskMem((int)(metabaseData.dwMDDataLen));
 
-                           Marshal.WriteInt32(metabaseData.pbMDData, (int)dwordData);
+                           Marshal.WriteInt32(metabaseData.pbMDData, dwordData);
 
                            if (metabaseData.pbMDData == IntPtr.Zero)
                            {
