@@ -762,7 +762,7 @@ namespace GallaTo
 
         #endregion
 
-        #region OOBS done
+        #region OOBE done
 
         private void InitializeOOBERegMonitor()
         {
