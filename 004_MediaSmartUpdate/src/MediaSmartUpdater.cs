@@ -368,7 +368,7 @@ namespace MediaSmartUpdate
 			if (nDays < 7)
 				return Convert.ToString(nDays) + "d";
 			if (nDays < 30)
-				return Convert.ToString(Math.Floor((decimal)(nDays / 7))) + "w";
+				return Convert.ToString(nDays / 7) + "w";
 			if (nDays < 60)
 				return "1m";
 			if (nDays < 91)
@@ -514,7 +514,7 @@ namespace MediaSmartUpdate
             downloader = new BackgroundWorker();
             downloader.DoWork += new DoWorkEventHandler(download_DoWork);
             if (completeHandler != null)
-                downloader.RunWorkerCompleted += new RunWorkerCompletedEventHandler(completeHandler.Invoke);
+                downloader.RunWorkerCompleted += completeHandler;
             downloader.WorkerSupportsCancellation = true;
             downloader.RunWorkerAsync(WebShareUrl);
         }
@@ -525,7 +525,7 @@ namespace MediaSmartUpdate
             indicator = new BackgroundWorker();
             indicator.DoWork += new DoWorkEventHandler(indicator_DoWork);
             if (completeHandler != null)
-                indicator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(completeHandler.Invoke);
+                indicator.RunWorkerCompleted += completeHandler;
             indicator.WorkerSupportsCancellation = true;
             indicator.RunWorkerAsync(WebShareUrl);
         }
