@@ -563,7 +563,7 @@ namespace MediaSmartUpdate
                     catalogRequest.RunWorkerAsync(args.Argument.ToString());
                 }
                 string response = "";
-                string unknown = "";
+                string status = "";
                 int err = 0;
                 //Log every few seconds until no longer engaged...
                 int unknownTimeout = 0;
@@ -598,15 +598,15 @@ namespace MediaSmartUpdate
                             // Polling stops on an empty status, or on any status containing
                             // COMPLETE, ERROR or FAILED. Because && binds tighter than ||, an
                             // UNKNOWN status stops it only when cancellation is also pending.
-                            unknown = eargs.status;
+                            status = eargs.status;
                             //Stop logging if status is not getting updated...
-                            if (string.IsNullOrEmpty(unknown) ||
-                                (unknown.ToUpper().Contains("COMPLETE") || unknown.ToUpper().Contains("ERROR") || unknown.ToUpper().Contains("FAILED")) ||
-                                unknown.ToUpper().Contains("UNKNOWN") && indicator.CancellationPending)
+                            if (string.IsNullOrEmpty(status) ||
+                                (status.ToUpper().Contains("COMPLETE") || status.ToUpper().Contains("ERROR") || status.ToUpper().Contains("FAILED")) ||
+                                status.ToUpper().Contains("UNKNOWN") && indicator.CancellationPending)
                                 break;
 
                             //If cancel not available, we're likely supposed to reboot already...
-                            if (!wizard.CancelEnabled && unknown.ToUpper().Contains("UNKNOWN"))
+                            if (!wizard.CancelEnabled && status.ToUpper().Contains("UNKNOWN"))
                             {
                                 // This counts only while the wizard's cancel is disabled. 240
                                 // UNKNOWN polls at a 500 ms sleep each, plus request time, is at
