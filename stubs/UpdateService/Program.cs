@@ -180,12 +180,7 @@ namespace UpdateService
 
         private string StatusXml()
         {
-            return "<update><status>" + status + "</status><message>" + SecurityElementEscape(message) + "</message></update>";
-        }
-
-        private static string SecurityElementEscape(string s)
-        {
-            return System.Security.SecurityElement.Escape(s);
+            return "<update><status>" + status + "</status><message>" + System.Security.SecurityElement.Escape(message) + "</message></update>";
         }
 
         private string SettingsFile { get { return Path.Combine(data, "settings.xml"); } }
