@@ -138,7 +138,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
                 this.oldCaption = this.itemTitle.Caption;
                 this.oldText = this.itemDescription.Text;
                 this.itemTitle.Caption = Resources.ThemeTitle;
-                this.itemDescription.Text = Resources.ThemDescription;
+                this.itemDescription.Text = Resources.ThemeDescription;
                 // The overlay is drawn 1 pixel in from the left and 1 pixel above the bottom edge
                 // of the current image.
                 this.serverImage.DrawImage(Resources.Egg, 1, this.itemImage.Image.Height - Resources.Egg.Height - 1);

@@ -478,9 +478,9 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP.Properties {
             }
         }
         
-        internal static string ThemDescription {
+        internal static string ThemeDescription {
             get {
-                return ResourceManager.GetString("ThemDescription", resourceCulture);
+                return ResourceManager.GetString("ThemeDescription", resourceCulture);
             }
         }
         
