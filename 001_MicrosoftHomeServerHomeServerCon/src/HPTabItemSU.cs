@@ -148,8 +148,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
 			// Evaluates to "NOTIFY~1"; a file created under its short name also toggles the
 			// Install link.
-			string tildaNotify = ".NOTIFY".Substring(1) + "~1";
-			if (e.Name==".notify" || e.Name==tildaNotify)
+			string tildeNotify = ".NOTIFY".Substring(1) + "~1";
+			if (e.Name==".notify" || e.Name==tildeNotify)
 			{
 				// Created enables Install and Deleted disables it; other names in the directory
 				// are ignored.
