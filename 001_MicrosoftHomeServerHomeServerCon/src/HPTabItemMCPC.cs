@@ -34,7 +34,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 		{
 			// The file is created with this panel as its change listener, so ConfigChanged fires
 			// whenever the configuration changes.
-			iniFile		= new IniFile(this as IConfigChangeListener);
+			iniFile		= new IniFile(this);
 			loadMCPCInfo();
 		}
 		

@@ -50,7 +50,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 			// The updater must exist before InitializeComponent, because the Load handler calls
 			// UpdateLabels, which reads its settings.
 			msu		= new MediaSmartUpdater(false);
-			ini		= new IniFile(this as IConfigChangeListener);
+			ini		= new IniFile(this);
 			InitializeComponent();
 			// Watching starts after the controls exist, since the watcher's handler writes to
 			// lnkInstall.

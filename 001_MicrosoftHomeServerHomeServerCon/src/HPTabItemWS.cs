@@ -37,7 +37,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 		/// </summary>
 		private void InitializeMembers()
 		{
-			iniFile		= new IniFile(this as IConfigChangeListener);
+			iniFile		= new IniFile(this);
 			ConfigChanged(null);
 		}
 		
