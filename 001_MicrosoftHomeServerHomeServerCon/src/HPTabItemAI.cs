@@ -17,8 +17,6 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
     {
         private Guid AddInsGuid = new Guid("{f9979845-1b26-445b-955c-bc8d6b2280fa}");
 
-        private FileSystemWatcher m_watcher;
-
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.LinkLabel addinsLink;
         private System.Windows.Forms.Label statusNew;

@@ -27,7 +27,6 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
         private IConsoleServices conSvc;
         private IniFile iniFile;
         private RegistryMonitor regMon;
-        private ServerImage serverImage;
         private Assistant assistant;
         private HpAppLog appLog = new HpAppLog("HomeServerConsoleTab.HP");
 
