@@ -6,6 +6,6 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
     /// <summary>
     /// Callback type that carries a new web address string.
     /// </summary>
-    public delegate void ChangeWebAddress(String adress);
+    public delegate void ChangeWebAddress(String address);
     public delegate void ChangeWebShareTitle(String title);
 }
