@@ -56,12 +56,12 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
         /// </summary>
         private void loadAIInfo()
         {
-            int newAddIns = 0,InstalledAddIns = 0;
+            int newAddIns = 0,installedAddIns = 0;
 
             if (HPAssistant.AddIns.Diagnostic != null)
             {
                 newAddIns = HPAssistant.AddIns.Diagnostic.New;
-                InstalledAddIns = HPAssistant.AddIns.Diagnostic.Installed;
+                installedAddIns = HPAssistant.AddIns.Diagnostic.Installed;
             }
 
             if (newAddIns == 0)
@@ -71,12 +71,12 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
             else
                 statusNew.Text = string.Format(Resources.MultipleAddInsReady, newAddIns);
 
-            if (InstalledAddIns == 0)
+            if (installedAddIns == 0)
                 statusInstalled.Text = Resources.NoAddInsInstalled;
-            else if (InstalledAddIns == 1)
+            else if (installedAddIns == 1)
                 statusInstalled.Text = Resources.OneAddInInstalled;
             else
-                statusInstalled.Text = string.Format(Resources.MultipleAddInsInstalled, InstalledAddIns);
+                statusInstalled.Text = string.Format(Resources.MultipleAddInsInstalled, installedAddIns);
         }
 
         private void addInsLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
