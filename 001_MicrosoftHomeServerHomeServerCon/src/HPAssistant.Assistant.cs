@@ -658,7 +658,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
         private void RefreshAssistant(object sender, EventArgs e)
         {
-            RefreshAssistant();
+            // BeginInvoke, not Invoke: hiding the window waits for the monitor's thread to end.
+            if (this.InvokeRequired)
+                this.BeginInvoke(new ConfigChangedDelegate(RefreshAssistant));
+            else RefreshAssistant();
         }
 
         private void RefreshAssistant()

@@ -44,7 +44,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
         void Diagnostic_OnChanged()
         {
-            loadAIInfo();
+            // The package watcher raises this on a worker thread; the labels are set on the tile's.
+            if (this.InvokeRequired)
+                this.BeginInvoke(new MethodInvoker(loadAIInfo));
+            else loadAIInfo();
         }
 
         #endregion Init Functions

@@ -82,7 +82,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 		/// </summary>
 		private void OnRegChanged(Object sender, EventArgs e)
 		{
-			loadDDNSName();
+			// BeginInvoke, not Invoke: Dispose waits for the monitor's thread to end.
+			if (this.InvokeRequired)
+				this.BeginInvoke(new ConfigChangedDelegate(loadDDNSName));
+			else loadDDNSName();
 		}
 		
 

@@ -82,7 +82,10 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.HP
 
         private void regMon_RegChanged(object sender, EventArgs e)
         {
-            UpdateAssistantButton();
+            // BeginInvoke, not Invoke: Dispose waits for the monitor's thread to end.
+            if (this.InvokeRequired)
+                this.BeginInvoke(new ConfigChangedDelegate(UpdateAssistantButton));
+            else UpdateAssistantButton();
         }
 
         public IConsoleServices GetConsoleServices()

@@ -153,8 +153,11 @@ namespace ConsoleTab.Tests
             HPTabItemRA ra = Tile<HPTabItemRA>(f);
             TextBox address = Find<TextBox>(ra, "lblWebAddress");
             Assert.Equal("Not configured", address.Text);
+            int ui = Thread.CurrentThread.ManagedThreadId, seen = 0;
+            address.TextChanged += delegate { seen = Thread.CurrentThread.ManagedThreadId; };
             RegistryHelper.SetStringValue(KeyNames.REG_WHSWEBSITEMGR, KeyNames.REG_DOMAINURL, "https://home.example.org");
             Assert.True(WaitFor(() => address.Text == "https://home.example.org"));
+            Assert.Equal(ui, seen);
             Assert.Equal("Modify", Find<LinkLabel>(ra, "linkConfigure").Text);
             Click(Find<LinkLabel>(ra, "linkConfigure"));
             Assert.Equal("OpenSettings {57af2708-5b34-44c3-9920-73ba3dc61d89}", Asked());
@@ -242,8 +245,11 @@ namespace ConsoleTab.Tests
                 HPTabItemAI ai = Tile<HPTabItemAI>(f);
                 Assert.Equal("1 add-in ready to install", Find<Label>(ai, "statusNew").Text);
                 Assert.Equal("1 add-in installed", Find<Label>(ai, "statusInstalled").Text);
+                int ui = Thread.CurrentThread.ManagedThreadId, seen = 0;
+                Find<Label>(ai, "statusNew").TextChanged += delegate { seen = Thread.CurrentThread.ManagedThreadId; };
                 Msi(Path.Combine(AddInsDir, "three.msi"), "{B0000000-0000-0000-0000-000000000003}");
                 Assert.True(WaitFor(() => Find<Label>(ai, "statusNew").Text == "2 add-ins ready to install"));
+                Assert.Equal(ui, seen);
                 Click(Find<LinkLabel>(ai, "addinsLink"));
                 Assert.Equal("OpenSettings {f9979845-1b26-445b-955c-bc8d6b2280fa}", Asked());
 
@@ -291,9 +297,12 @@ namespace ConsoleTab.Tests
             Assert.True(RegistryHelper.GetBoolValue(A, KeyNames.REG_ASSIST, false));
             Assert.Empty(a.Controls.Find("Step8Button", true));
             Assert.Equal("GYYYYYY", Marks(a));
+            int ui = Thread.CurrentThread.ManagedThreadId, seen = 0;
+            Find<Control>(a, "Step7Button").BackgroundImageChanged += delegate { seen = Thread.CurrentThread.ManagedThreadId; };
             RegistryHelper.SetBoolValue(A, KeyNames.REG_LEARN, true);
             WaitFor(() => Marks(a) == "GYYYYYG");
             Assert.Equal("GYYYYYG", Marks(a));
+            Assert.Equal(ui, seen);
 
             Click(Find<Control>(a, "Step3Button"));
             Assert.Equal("Task 3 of 7: Remote access", Find<Label>(a, "stepTitle").Text);
